@@ -1,0 +1,12 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Companion.Core;
+using Microsoft.Data.Sqlite;
+
+namespace Companion.Agent;
+
+/// <summary>
+/// Pairs an upload request with a full file path; record equality compares both.
+/// </summary>
+public sealed record PreparedUploadFile(UploadRequest Request, string FullPath);

@@ -1,0 +1,6 @@
+using System.Security.Cryptography; using System.Text;
+namespace Companion.Core;
+/// <summary>
+/// Record equality compares Alg, Kid and Typ; none are validated here.
+/// </summary>
+public sealed record JwsHeader(string Alg, string Kid, string Typ);
