@@ -60,3 +60,9 @@ public sealed class ActivationClient : IDisposable
     public void Dispose() => _http.Dispose();
     private sealed record ActivationError(string Code, string Message, string RequestId, bool Retryable, int? RetryAfterSeconds = null);
 }
+
+/// <summary>
+/// ServerTime is the server's clock as an ISO 8601 UTC instant. Only ACTIVE carries a licence and,
+/// on redeem, the device token that binds this installation.
+/// </summary>
+public sealed record ActivationResponse(string Status, string ServerTime, Companion.Core.SignedActivationLicense? SignedLicense = null, DeviceToken? DeviceToken = null);
