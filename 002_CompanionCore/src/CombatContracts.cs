@@ -45,3 +45,18 @@ public sealed record CombatHitDetail(
     bool CountsAsHit,
     bool? IsCritical,
     bool IsSummon);
+
+/// <summary>
+/// How an encounter began: whether its start and context were observed, and whether duplicate
+/// delivery could not be ruled out.
+/// </summary>
+public sealed record CombatEncounterStart(
+    Guid EncounterId,
+    DateTimeOffset StartedAtUtc,
+    CombatContext Context,
+    bool ContextConfirmed,
+    bool StartObserved,
+    bool DuplicateUncertain,
+    string ParserVersion,
+    string ProfileId,
+    bool Synthetic);

@@ -90,7 +90,7 @@ public sealed partial class CompanionStore:IDisposable
       "VALUES($id,$capture,$consent,$generation,$encounter,$revision,$character,$proof,$source,$sha,$plain,$size,$hits,$bytes,'WAITING')",
      ("$id",candidateId.ToString("D")),("$capture",captureId.Value.ToString("D")),("$consent",consentId!.Value.ToString("D")),("$generation",authorization!.Generation),
      ("$encounter",snapshot.Report.EncounterId.ToString("D")),("$revision",snapshot.Report.Revision),("$character",accepted.Value.ToString("D")),("$proof",proof),
-     ("$source",sourceHash),("$sha",ProductCombatPackage.Hash(package.Package)),("$plain",package.UncompressedSize),("$size",package.Package.Length),("$hits",snapshot.Hits.Length),("$bytes",package.Package));
+     ("$source",sourceHash),("$sha",ProductCombatPackage.Hash(package.Body)),("$plain",package.Uncompressed),("$size",package.Body.Length),("$hits",snapshot.Hits.Length),("$bytes",package.Body));
     staged.Add(candidateId);}
    // The batch row and its ordered members are written in the same transaction as the candidates,
    // so a replay can rebuild the exact result.
@@ -119,7 +119,7 @@ public sealed partial class CompanionStore:IDisposable
    // Committing an empty read keeps the transaction handling the same on every path.
    if(candidateId is null){authorizationStopped.ThrowIfCancellationRequested();tx.Commit();return false;}
    var candidate=ReadCombatCandidate(tx,candidateId);
-   ContractJson.Require(ReadCombatCandidateAuthorization(tx,candidate.Authorization.CaptureId,candidate.Authorization.ConsentId).Authorization==candidate.Authorization,
+   ContractJson.Require(ReadCombatCandidateAuthorization(tx,candidate.Authorization.CaptureId,candidate.Authorization.ConsentId).Scope==candidate.Authorization,
     "PRODUCT_COMBAT_CANDIDATE_AUTHORIZATION_CHANGED");
    // Generations are compared as unsigned 64-bit values; a candidate from a generation newer than
    // the floor is rejected instead of quarantined.

@@ -117,8 +117,8 @@ public sealed partial class CompanionStore : IDisposable {
 
     IdentityEvidence? acceptedIdentity = null;
     Ownership identityOwnership =
-        input.EventType is EventType.CharacterObserved
-            or EventType.CharacterIdConfirmed
+        input.EventType is EventType.IdentityObserved
+            or EventType.IdentityBindingConfirmed
             ? ObserveIdentity(tx, input, out acceptedIdentity)
             : ResolveOwnership(tx, input);
     var effective = input with {
@@ -176,7 +176,7 @@ public sealed partial class CompanionStore : IDisposable {
             ("$reason", identityOwnership.State.ToString()));
         outcome = identityOwnership.State == OwnershipState.CONFLICT
                       ? IngestOutcome.CONFLICT
-                      : IngestOutcome.PENDING_OWNERSHIP;
+                      : IngestOutcome.PENDING;
       }
     }
 
@@ -196,8 +196,8 @@ public sealed partial class CompanionStore : IDisposable {
 
     if (ProductScope is not null)
       ProjectProductEvent(tx, effective, resolvedFromEventId);
-    if (input.EventType is EventType.CharacterObserved
-        or EventType.CharacterIdConfirmed &&
+    if (input.EventType is EventType.IdentityObserved
+        or EventType.IdentityBindingConfirmed &&
         identityOwnership.State == OwnershipState.CONFIRMED) {
       // Confirming an identity replays the held events of the same session and epoch. They are
       // ordered by sequence length and then text, so numeric strings sort numerically, for example

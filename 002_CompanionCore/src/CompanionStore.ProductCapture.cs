@@ -99,7 +99,7 @@ public sealed partial class CompanionStore
             }
             RequireActiveProductCapture(transaction, input.CaptureId, consentId);
             // Event types outside this list are reported as RECORDED but are never stored.
-            if (input.EventType is not (EventType.PlayerObserved or EventType.CharacterObserved
+            if (input.EventType is not (EventType.IdentityBindingConfirmed or EventType.IdentityObserved
                 or EventType.ResourceObserved or EventType.StreamClosed))
             {
                 transaction.Commit();
@@ -223,7 +223,7 @@ public sealed partial class CompanionStore
         DomainEvent effective,
         Guid? resolvedFromEventId)
     {
-        if (effective.EventType is not (EventType.PlayerObserved or EventType.CharacterObserved
+        if (effective.EventType is not (EventType.IdentityBindingConfirmed or EventType.IdentityObserved
             or EventType.ResourceObserved))
             return;
         // Only observations with confirmed ownership are projected; every other ownership state is
@@ -238,7 +238,7 @@ public sealed partial class CompanionStore
             ("$profile", effective.ProfileId!),
             ("$version", effective.ProfileVersion!)
         };
-        if (effective.EventType is EventType.PlayerObserved or EventType.CharacterObserved)
+        if (effective.EventType is EventType.IdentityBindingConfirmed or EventType.IdentityObserved)
         {
             // Only the latest identity event is kept for each capture, session, epoch and profile
             // version; a later one replaces the event id.

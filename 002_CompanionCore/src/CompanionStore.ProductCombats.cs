@@ -291,7 +291,7 @@ ORDER BY CASE WHEN last_reason='LEGACY_COS_WAITING'
                     && request.Revision == reader.GetInt32(10) && request.Sha256 == reader.GetString(11), "PRODUCT_COMBAT_STORED_SCOPE");
                 var package = ProductCombatPackage.Restore(request, (byte[])reader.GetValue(3));
                 response.Add(new ProductCombatQueueItem(package, ProductCombatQueueState.PENDING,
-                    reader.IsDBNull(4) ? null : reader.GetString(4), reader.GetInt32(5)));
+                    reader.IsDBNull(4) ? null : reader.GetString(4), reader.GetInt32(5), null, null));
             }
             return response;
         }

@@ -32,10 +32,10 @@ public sealed class ProductCombatPackage
  // The flags array is copied so the returned report shares no mutable array with the caller's
  // report.
  var copy=report with{Quality=report.Quality with{Flags=report.Quality.Flags.ToArray()}};
- copy.Participants=participants.Select((participant,index)=>participant with{ParticipantId=ParticipantId(index),CharacterId=participant.IsSelf?participant.CharacterId:null,DisplayLabel=participant.IsSelf?"本人":ParticipantLabel(index),JobCode=SafeJobCode(participant.JobCode),Skills=participant.Skills.ToArray()}).ToArray();
+ copy=copy with{Participants=participants.Select((participant,index)=>participant with{ParticipantId=ParticipantId(index),CharacterId=participant.IsSelf?participant.CharacterId:null,DisplayLabel=participant.IsSelf?"本人":ParticipantLabel(index),JobCode=SafeJobCode(participant.JobCode),Skills=participant.Skills.ToArray()}).ToArray()};
  // The timeline is remapped through the same dictionary. A bucket naming a participant that is not
  // in the list throws KeyNotFoundException instead of leaking the source id.
- copy.Timeline=report.Timeline.Select(bucket=>bucket with{ParticipantId=ids[bucket.ParticipantId]}).ToArray();ValidateReport(copy,self!.CharacterId!.Value);return(copy,ids,self.CharacterId!.Value);
+ copy=copy with{Timeline=report.Timeline.Select(bucket=>bucket with{ParticipantId=ids[bucket.ParticipantId]}).ToArray()};ValidateReport(copy,self!.CharacterId!.Value);return(copy,ids,self.CharacterId!.Value);
     }
     static ProductCombatPackage CreateReport(CombatReport report,Guid character,Guid captureId,string generation,int? supersedesRevision)
     {var(bytes,size)=Compress(report);var request=new ProductCombatInit(TaskEngine.StableId(captureId,$"combat:{report.EncounterId:D}:{report.Revision.ToString(CultureInfo.InvariantCulture)}"),generation,captureId,character,report.EncounterId,report.Revision,supersedesRevision,bytes.LongLength,size,Hash(bytes));request.Validate();return new(request,bytes);}

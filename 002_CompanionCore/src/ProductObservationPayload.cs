@@ -29,7 +29,7 @@ namespace Companion.Core
             ArgumentNullException.ThrowIfNull(Observation); ArgumentNullException.ThrowIfNull(Identity); Observation.Validate(); Identity.Validate();
             ContractJson.Require(!Observation.Synthetic && !Identity.Synthetic, "PRODUCT_SYNTHETIC_REJECTED");
             ContractJson.Require(Observation.EventType == EventType.ResourceObserved && Observation.Resource().ResourceKind != ResourceKind.UNKNOWN, "PRODUCT_RESOURCE_REQUIRED");
-            ContractJson.Require(Identity.EventType is EventType.ActorCandidate or EventType.CapturePrincipalResult, "PRODUCT_IDENTITY_REQUIRED");
+            ContractJson.Require(Identity.EventType is EventType.IdentityObserved or EventType.IdentityBindingConfirmed, "PRODUCT_IDENTITY_REQUIRED");
             ContractJson.Require(Observation.EventId != Identity.EventId, "PRODUCT_EVENT_ID_CONFLICT");
             ContractJson.Require(Observation.Ownership.State == OwnershipState.CONFIRMED && Identity.Ownership.State == OwnershipState.CONFIRMED && Observation.Ownership.CharacterId == Identity.Ownership.CharacterId, "PRODUCT_CHARACTER_SCOPE");
             // Both events must share one non-empty connection epoch, so a missing epoch fails
@@ -56,7 +56,7 @@ namespace Companion.Core
                 return;
             }
             ArgumentNullException.ThrowIfNull(Resolution.Original); var original = Resolution.Original; original.Validate();
-            ContractJson.Require(original.EventType == EventType.ResourceObserved && !original.Synthetic && original.Ownership.State is OwnershipState.CHECKING or OwnershipState.CONFLICT && original.EventId != Identity.EventId && original.EventId != Observation.EventId && !original.QualityFlags.Contains("PENDING_RESOLVED", StringComparer.Ordinal), "PRODUCT_RESOLUTION_ORIGINAL");
+            ContractJson.Require(original.EventType == EventType.ResourceObserved && !original.Synthetic && original.Ownership.State is OwnershipState.PENDING or OwnershipState.CONFLICT && original.EventId != Identity.EventId && original.EventId != Observation.EventId && !original.QualityFlags.Contains("PENDING_RESOLVED", StringComparer.Ordinal), "PRODUCT_RESOLUTION_ORIGINAL");
             // Flags must equal the original's in the same order with PENDING_RESOLVED appended
             // once, e.g. ["A","B"] must become ["A","B","PENDING_RESOLVED"].
             var expectedFlags = original.QualityFlags.Append("PENDING_RESOLVED").Distinct(StringComparer.Ordinal).SequenceEqual(Observation.QualityFlags, StringComparer.Ordinal);

@@ -11,7 +11,7 @@ public static class ResourceProjection
         state.Observed.Validate(); ContractJson.Require(rule.PeriodMs>0&&rule.Increment>0&&rule.NaturalCap>0&&rule.MaximumAgeMs>0,"PROJECTION_RULE_RANGE");
         // The first matching check decides the single reason that is reported, so the order of the
         // checks matters.
-        var now=clock.UtcNow; string? stop = state.Observed.ResourceKind!=ResourceKind.Aether?"尚无奥德观测":state.Quality=="CONFLICT"?"不同来源存在冲突，需要重新采集":
+        var now=clock.UtcNow; string? stop = state.Observed.ResourceKind!=ResourceKind.AETHER?"尚无奥德观测":state.Quality=="CONFLICT"?"不同来源存在冲突，需要重新采集":
             state.Quality!="OBSERVED"?"资源观测尚未确认":state.ProfileId!=rule.ProfileId||state.ProfileVersion!=rule.ProfileVersion?"恢复规则与观测版本不一致":
             !rule.Corroborated?"区服恢复规则待核验，仅显示最后观测值":now>=rule.ValidUntilUtc?"恢复规则已过期":
             state.ObservedAtUtc>now?"观测时间晚于当前时间，时钟质量未知":(now-state.ObservedAtUtc).TotalMilliseconds>rule.MaximumAgeMs?"观测已过期，停止自动预测":

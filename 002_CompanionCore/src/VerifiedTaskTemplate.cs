@@ -26,7 +26,7 @@ public sealed class VerifiedTaskTemplate
         ContractJson.Require(compact.Length <= 64 * 1024, "TASK_JWS_SIZE");
         var parts = compact.Split('.'); ContractJson.Require(parts.Length == 3, "TASK_JWS_SHAPE");
         var header = ContractJson.Deserialize<JwsHeader>(Encoding.UTF8.GetString(Decode(parts[0])), 4096);
-        ContractJson.Require(header.Alg == "RS256" && header.Typ == "JWT" && trustedKeys.TryGetValue(header.Kid, out var key), "TASK_JWS_KEY");
+        RSA? key = null; ContractJson.Require(header.Alg == "RS256" && header.Typ == "JWT" && trustedKeys.TryGetValue(header.Kid, out key), "TASK_JWS_KEY");
         // The signature is checked over the exact header and payload text as received, before the
         // payload is parsed, and keys under 2048 bits are refused.
         ContractJson.Require(key.KeySize >= 2048 && key.VerifyData(Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]),
