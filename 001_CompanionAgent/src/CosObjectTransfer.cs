@@ -18,7 +18,7 @@ public sealed class CosObjectTransfer : IDisposable
         // Only a UTC expiry (offset zero) that is still in the future is accepted.
         Guard.Check(grant.State == "UPLOAD_REQUIRED" && grant.Method == "PUT" && grant.UploadUrl is not null &&
             grant.ExpiresAtUtc is { Offset: var offset } expires && offset == TimeSpan.Zero && expires > _clock.UtcNow, "归档上传授权无效或已过期");
-        var url = HttpTransport.Https(grant.UploadUrl!)!;
+        var url = HttpTransport.Https(grant.UploadUrl!, false);
         // The path is unescaped before comparing, so an encoded form of the object key still has
         // to match "/" plus the key exactly.
         Guard.Check(_hosts.Contains(url.IdnHost) && Uri.UnescapeDataString(url.AbsolutePath) == "/" + grant.ObjectKey, "归档上传地址不属于当前可信对象位置");
@@ -56,6 +56,8 @@ public sealed class CosObjectTransfer : IDisposable
             throw new AgentTransportException("归档对象未取得成功回执，请再次点击上传核对", response.StatusCode, false, false, true);
     }
 
+    public CosObjectTransfer(IEnumerable<string> trustedBucketHosts, IClock? clock = null)
+        : this(trustedBucketHosts, clock ?? new SystemClock(), HttpTransport.Create(TimeSpan.FromMinutes(5))) { }
     internal CosObjectTransfer(IEnumerable<string> trustedBucketHosts, IClock clock, HttpMessageHandler handler)
         : this(trustedBucketHosts, clock, new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(5) }) { }
     private CosObjectTransfer(IEnumerable<string> trustedBucketHosts, IClock clock, HttpClient http)
@@ -135,7 +137,7 @@ public sealed class CosObjectTransfer : IDisposable
         Guard.Check(value.ArtifactId == artifact && value.Method == "PUT" && value.ImmutabilityStrategy == "VERSIONED" &&
             value.ExpiresAtUtc.Offset == TimeSpan.Zero && value.ExpiresAtUtc > _clock.UtcNow && value.RequiredHeaders?.Count <= 8,
             "上传授权无效或已到期");
-        var url = HttpTransport.Https(value.UploadUrl)!;
+        var url = HttpTransport.Https(value.UploadUrl, false);
         Guard.Check(_hosts.Contains(url.IdnHost), "上传地址不属于明确配置的可信对象桶");
         Guard.Text(value.ObjectKey, 2048, "上传对象位置无效");
         // Rejects a leading slash, backslashes, and empty, "." or ".." segments. For example,

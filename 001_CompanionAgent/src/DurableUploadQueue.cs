@@ -372,6 +372,22 @@ public sealed class DurableUploadQueue : IDisposable
         lock (_gate) Execute("UPDATE artifacts SET stage='RECONCILE',put_attempts=put_attempts+1 WHERE capture_id=$capture AND id=$id", ("$capture", capture.ToString("D")), ("$id", artifact.Id.ToString("D")));
     }
 
+    /// <summary>
+    /// Pins the registration of the stored object: the upload job, the provider's id of the PUT and
+    /// the version it created. A registration already pinned is kept as it is, so a retried
+    /// registration repeats the same request under the same key.
+    /// </summary>
+    internal void EnsureRegistration(Guid capture, PendingArtifact artifact, ObjectPutReceipt receipt)
+    {
+        Guard.Check(artifact.UploadJobId is not null && receipt.Size == artifact.Request.CompressedSize && receipt.Sha256 == artifact.Request.Sha256, "对象回执与本地对象不一致");
+        Guard.Text(receipt.RequestId, 512, "对象存储未返回请求标识");
+        Guard.Text(receipt.VersionId, 512, "对象存储未返回对象版本");
+        var registration = JsonMutation.Create(Key(), new ArtifactRegistration(artifact.UploadJobId.Value, artifact.Id, receipt.RequestId, receipt.VersionId));
+        lock (_gate) Execute("UPDATE artifacts SET register_key=$key,register_body=$body,provider_version=$version,provider_etag=$etag WHERE capture_id=$capture AND id=$id AND register_key IS NULL",
+            ("$capture", capture.ToString("D")), ("$id", artifact.Id.ToString("D")), ("$key", registration.IdempotencyKey), ("$body", registration.CopyExactJson()),
+            ("$version", receipt.VersionId), ("$etag", receipt.RequestId));
+    }
+
     internal void Registered(Guid capture, PendingArtifact artifact, ArtifactReceipt receipt)
     {
         Guard.Receipt(receipt, artifact.Id);

@@ -71,6 +71,17 @@ internal static class HttpTransport
         return error?.Code is "COMBAT_DELETED" or "COMBAT_IDENTITY_INVALIDATED" ? error.Code : null;
     }
 
+    /// <summary>
+    /// The code of a final, item-level reference DPS refusal: REFERENCE_DPS_ followed by capitals,
+    /// digits or underscores, at most 100 characters in all.
+    /// </summary>
+    internal static async Task<string?> ReadReferenceDpsError(HttpResponseMessage response, CancellationToken ct)
+    {
+        var error = await ReadProtocolError(response, response.StatusCode, ct).ConfigureAwait(false);
+        return error?.Code is { Length: <= 100 } code && code.StartsWith("REFERENCE_DPS_", StringComparison.Ordinal)
+            && code.All(c => char.IsAsciiLetterUpper(c) || char.IsAsciiDigit(c) || c == '_') ? code : null;
+    }
+
     private static async Task<bool> IsProtocolError(HttpResponseMessage response, HttpStatusCode status, string code, CancellationToken ct) =>
         (await ReadProtocolError(response, status, ct).ConfigureAwait(false))?.Code == code;
 

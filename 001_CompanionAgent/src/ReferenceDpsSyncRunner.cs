@@ -80,7 +80,7 @@ public sealed class ReferenceDpsSyncRunner : IAsyncDisposable
         var deviceStopped = _agent.SynchronizationStoppedToken;
         var statisticsStopped = _agent.StatisticsSyncAuthorizationStoppedToken;
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(
-            [cancellation, _lifetime.Token, deviceStopped, statisticsStopped]);
+            cancellation, _lifetime.Token, deviceStopped, statisticsStopped);
         var ct = linked.Token;
         var failures = 0;
         try
@@ -156,7 +156,7 @@ public sealed class ReferenceDpsSyncRunner : IAsyncDisposable
                     if (delivery is not null && reason.ReferenceDpsErrorCode is { } terminalCode)
                     {
                         // A malformed or changed item cannot be repaired by pacing the same request.
-                        _journal.Quarantine(delivery, terminalCode, releaseUnassigned: true);
+                        _journal.Quarantine(delivery, terminalCode, stopWindow: true);
                         failures = 0;
                         _message = terminalCode == "REFERENCE_DPS_DELETED"
                             ? "该云端参考窗口已删除，电脑本机记录保留；此窗口不再上传，其他窗口继续同步。"

@@ -254,7 +254,7 @@ public sealed partial class UploadRunner : IAsyncDisposable
                     "本对象授权刷新已达本次上限，请人工核对预算与系统时间。");
                 return;
             }
-            _queue.Reput(upload.Id, artifact, rotateUploadId: true);
+            _queue.Reput(upload.Id, artifact, renew: true);
             _queue.State(upload.Id, UploadQueueState.WaitingRetry,
                 "原上传授权已到期，已固定下一次有限授权申请。",
                 _clock.UtcNow.AddSeconds(5));

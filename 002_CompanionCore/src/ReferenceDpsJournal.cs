@@ -962,7 +962,7 @@ public sealed class ReferenceDpsJournal : IDisposable
             "REFERENCE_DPS_DELIVERY_CHANGED");
         using var command = Command(tx,
             "SELECT LENGTH(CAST(request_json AS BLOB)),request_json,state,reason FROM deliveries WHERE operation_id=$op",
-            new("$op", delivery.Request.OperationId.ToString("D")));
+            ("$op", delivery.Request.OperationId.ToString("D")));
         using var reader = command.ExecuteReader();
         ContractJson.Require(reader.Read() && reader.GetInt64(0) <= SyncRequestBytes
             && reader.GetString(1) == delivery.RequestJson, "REFERENCE_DPS_DELIVERY_MISMATCH");

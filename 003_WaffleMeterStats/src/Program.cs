@@ -1,4 +1,5 @@
 using Companion.Agent;
+using Companion.Core;
 
 namespace WaffleMeter.Stats;
 
@@ -26,7 +27,38 @@ public static class Program
         if (activation.LastError is { } error && error != activation.StatusText) Console.WriteLine(error);
         if (!activation.Started) return 2;
         activation.RecordLastSeen();
+        if (reports.ActivationToken is not { } token) return 0;
+        using var stop = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
+        await SynchronizeAsync(state!, options["--api"]!, options["--bucket"]!, token, options.ContainsKey("--statistics"), options.ContainsKey("--research"), stop.Token).ConfigureAwait(false);
+        activation.RecordLastSeen();
         return 0;
+    }
+
+    /// <summary>
+    /// Behind the licence check: opens this device's local stores for the API, and runs the sync
+    /// and upload runners until cancelled, printing each runner's message when it changes. The
+    /// local consents answer from the command line. A handler replaces the network in tests.
+    /// </summary>
+    internal static async Task SynchronizeAsync(string state, string api, string bucket, DeviceToken token, bool statistics, bool research,
+        CancellationToken ct, HttpMessageHandler? handler = null)
+    {
+        var root = Path.GetFullPath(state);
+        using var journal = ReferenceDpsSyncRunner.OpenJournal(root, api, token.DeviceId);
+        using var queue = new DurableUploadQueue(root, api, token.DeviceId);
+        using var agent = handler is null ? new AgentClient(api, token) : new AgentClient(api, token, handler);
+        using var objects = handler is null ? new CosObjectTransfer([bucket]) : new CosObjectTransfer([bucket], new SystemClock(), handler);
+        await using var references = new ReferenceDpsSyncRunner(journal, agent, _ => Task.FromResult(statistics));
+        await using var uploads = new UploadRunner(queue, agent, objects, _ => Task.FromResult(research));
+        var runs = Task.WhenAll(references.RunAsync(ct), uploads.RunAsync(ct));
+        string? shown = null;
+        while (!runs.IsCompleted)
+        {
+            if (references.Message != shown) Console.WriteLine(shown = references.Message);
+            await Task.WhenAny(runs, Task.Delay(500, CancellationToken.None)).ConfigureAwait(false);
+        }
+        Console.WriteLine(references.Message);
+        await runs.ConfigureAwait(false);
     }
 
     /// <summary>Flags without a value map to null; an option given twice or unknown fails.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for the servers the program talks to and that can't be had here: the licence server
-// (always refuses), and later the companion cloud API and its object store. It listens on HTTPS
+// (always refuses), the companion cloud API and its object store. It listens on HTTPS
 // port 443 of the loopback addresses with the certificate that stubs/setup.sh makes.
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
@@ -15,6 +15,7 @@ builder.WebHost.ConfigureKestrel(kestrel =>
     kestrel.Listen(IPAddress.IPv6Loopback, 443, listen => listen.UseHttps(certificate));
 });
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
+builder.Services.AddCloud();
 var app = builder.Build();
 CloudStub.Map(app);
 app.Run();

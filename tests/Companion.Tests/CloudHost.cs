@@ -2,6 +2,7 @@ using CompanionCloud;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Companion.Tests;
 
@@ -15,6 +16,7 @@ internal sealed class CloudHost : IAsyncDisposable
     {
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseTestServer();
+        builder.Services.AddCloud();
         var app = builder.Build();
         CloudStub.Map(app);
         await app.StartAsync();
@@ -22,6 +24,7 @@ internal sealed class CloudHost : IAsyncDisposable
     }
 
     public HttpMessageHandler Handler => _app.GetTestServer().CreateHandler();
+    public CloudState State => _app.Services.GetRequiredService<CloudState>();
 
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 }

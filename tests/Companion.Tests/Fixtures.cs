@@ -1,3 +1,4 @@
+using Companion.Agent;
 using Companion.Core;
 
 namespace Companion.Tests;
@@ -30,4 +31,26 @@ internal sealed class Events(TestClock clock)
     public static ResourceObservation AetherValue(ulong baseValue, ulong bonus = 0) =>
         new(60000001, ResourceKind.AETHER, ObservationKind.SNAPSHOT, baseValue.ToString(), bonus.ToString(), null, null, null, null,
             [new WireField(4, "VARINT", baseValue.ToString()), new WireField(8, "VARINT", bonus.ToString())], 12, true);
+}
+
+internal static class Devices
+{
+    /// <summary>A device token as the cloud would issue one; tests start behind the licence check.</summary>
+    public static DeviceToken Token() => new(Guid.NewGuid(),
+        Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_'),
+        "Bearer", DateTimeOffset.UtcNow.AddDays(1).ToUniversalTime());
+
+    public const string Api = "https://localhost/";
+
+    public static string State() => Directory.CreateTempSubdirectory().FullName;
+
+    /// <summary>Waits until the condition holds, for at most 20 seconds.</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 50)
+        {
+            Assert.True(waited < 20_000, "condition not reached in time");
+            await Task.Delay(50);
+        }
+    }
 }

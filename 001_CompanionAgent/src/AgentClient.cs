@@ -1,0 +1,205 @@
+using System.Net;
+using System.Net.Http.Headers;
+using Companion.Core;
+
+namespace Companion.Agent;
+
+/// <summary>
+/// The device's client of the companion cloud API. Every request carries the device token; every
+/// mutation carries its pinned idempotency key and exact JSON body. Stopping synchronization, or
+/// the statistics or research authorization, cancels the matching token for all runners at once.
+/// </summary>
+public sealed class AgentClient : IDisposable
+{
+    private const string Api = "api/a2/v1/";
+    private readonly Uri _base;
+    private readonly HttpClient _http;
+    private readonly DeviceToken _token;
+    private readonly CancellationTokenSource _synchronization = new();
+    private readonly CancellationTokenSource _statistics = new();
+    private readonly CancellationTokenSource _research = new();
+
+    public AgentClient(string apiBase, DeviceToken token) : this(apiBase, token, HttpTransport.Create(TimeSpan.FromSeconds(30))) { }
+    internal AgentClient(string apiBase, DeviceToken token, HttpMessageHandler handler) : this(apiBase, token, new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) }) { }
+    private AgentClient(string apiBase, DeviceToken token, HttpClient http)
+    {
+        ArgumentNullException.ThrowIfNull(token);
+        token.Validate(DateTimeOffset.UtcNow);
+        ApiBase = DurableUploadQueue.NormalizeApiBase(apiBase);
+        _base = new Uri(ApiBase);
+        _token = token;
+        _http = http;
+    }
+
+    public string ApiBase { get; }
+    public Guid DeviceId => _token.DeviceId;
+
+    public bool SynchronizationStopped => _synchronization.IsCancellationRequested;
+    public CancellationToken SynchronizationStoppedToken => _synchronization.Token;
+    public bool StatisticsSyncAuthorizationStopped => _statistics.IsCancellationRequested;
+    public CancellationToken StatisticsSyncAuthorizationStoppedToken => _statistics.Token;
+    public bool RawUploadAuthorizationStopped => _research.IsCancellationRequested;
+    public CancellationToken RawUploadAuthorizationStoppedToken => _research.Token;
+
+    public void StopSynchronization() => _synchronization.Cancel();
+    public void StopStatisticsSyncAuthorization() => _statistics.Cancel();
+
+    public async Task<AgentBootstrap> BootstrapAsync(CancellationToken ct = default)
+    {
+        var value = await SendAsync<AgentBootstrap>(HttpMethod.Get, Api + "agent/bootstrap", null, ct).ConfigureAwait(false);
+        Guard.Check(value.ServerTimeUtc.Offset == TimeSpan.Zero && Version.TryParse(value.MinimumCollectorVersion, out _)
+            && value.SupportedSchemaVersions is { Length: > 0 and <= 64 } && value.MaxBatchBytes > 0 && value.MaxArtifactBytes > 0, "服务器启动参数无效");
+        return value;
+    }
+
+    public async Task<ProductSyncState> ProductSyncStateAsync(CancellationToken ct = default)
+    {
+        Statistics();
+        var value = await SendAsync<ProductSyncState>(HttpMethod.Get, Api + "product/state", null, ct).ConfigureAwait(false);
+        Guard.Check(value.SchemaVersion == "a2.product-sync/1" && value.MaxItems is > 0 and <= 200 && value.MaxBatchBytes is > 0 and <= 512 * 1024, "产品同步状态无效");
+        ProductCaptureAuthorization.ValidateGeneration(value.Generation);
+        return value;
+    }
+
+    /// <summary>
+    /// Sends the delivery's exact request JSON under its operation id. A summary may be sent while
+    /// research uploads are disabled only when the caller says so.
+    /// </summary>
+    public async Task<ReferenceDpsSyncReceipt> SyncReferenceDpsAsync(ReferenceDpsDelivery delivery, bool certificateMayUploadWhileDisabled, CancellationToken ct = default)
+    {
+        ArgumentNullException.ThrowIfNull(delivery);
+        Statistics();
+        Guard.Check(certificateMayUploadWhileDisabled || !RawUploadAuthorizationStopped, "研究上传已停用，伤害摘要未发送");
+        delivery.Request.Validate();
+        var body = new JsonMutation("reference-dps-" + delivery.Request.OperationId.ToString("N"), System.Text.Encoding.UTF8.GetBytes(delivery.RequestJson));
+        var receipt = await SendAsync<ReferenceDpsSyncReceipt>(HttpMethod.Post, Api + "reference-dps", body, ct, referenceDps: true).ConfigureAwait(false);
+        try { receipt.Validate(delivery.Request); }
+        catch (InvalidDataException) { throw new AgentTransportException("伤害摘要回执与请求不一致"); }
+        return receipt;
+    }
+
+    public Task<CaptureStatus> CreateCaptureAsync(JsonMutation create, CancellationToken ct = default) =>
+        Capture(create.Read<CaptureCreate>().CaptureId, HttpMethod.Post, "", create, ct);
+
+    public async Task AppendTransitionsAsync(Guid captureId, JsonMutation batch, CancellationToken ct = default)
+    {
+        Research(captureId);
+        await SendAsync<CaptureStatus>(HttpMethod.Post, CapturePath(captureId) + "/transitions", batch, ct).ConfigureAwait(false);
+    }
+
+    public async Task<UploadAuthorization> AuthorizeUploadAsync(Guid captureId, JsonMutation grant, CancellationToken ct = default)
+    {
+        Research(captureId);
+        var request = grant.Read<UploadRequest>();
+        var value = await SendAsync<UploadAuthorization>(HttpMethod.Post, CapturePath(captureId) + "/uploads", grant, ct).ConfigureAwait(false);
+        Guard.Check(value.ArtifactId == request.ArtifactId && value.ObjectKey == CaptureObjectKey(captureId, request.ArtifactId), "上传授权与对象不一致");
+        return value;
+    }
+
+    /// <summary>Asks whether the PUT of an upload job reached the object store, and what was registered for it.</summary>
+    public async Task<UploadJobStatus> UploadJobStatusAsync(Guid captureId, Guid uploadJobId, CancellationToken ct = default)
+    {
+        Research(captureId); Guard.Id(uploadJobId);
+        var value = await SendAsync<UploadJobStatus>(HttpMethod.Get, CapturePath(captureId) + "/uploads/" + uploadJobId.ToString("D"), null, ct).ConfigureAwait(false);
+        Guard.Check(value.UploadJobId == uploadJobId && value.State is "GRANTED" or "STORED" or "REGISTERED", "上传任务状态无效");
+        return value;
+    }
+
+    public async Task<ArtifactReceipt> RegisterArtifactAsync(Guid captureId, JsonMutation registration, CancellationToken ct = default)
+    {
+        Research(captureId);
+        var request = registration.Read<ArtifactRegistration>();
+        var receipt = await SendAsync<ArtifactReceipt>(HttpMethod.Post, CapturePath(captureId) + "/artifacts", registration, ct).ConfigureAwait(false);
+        Guard.Receipt(receipt, request.ArtifactId);
+        return receipt;
+    }
+
+    public Task<CaptureStatus> SealCaptureAsync(Guid captureId, JsonMutation seal, CancellationToken ct = default) =>
+        Capture(captureId, HttpMethod.Post, "/seal", seal, ct);
+
+    public Task<CaptureStatus> CaptureStatusAsync(Guid captureId, CancellationToken ct = default) =>
+        Capture(captureId, HttpMethod.Get, "", null, ct);
+
+    /// <summary>Archive objects live under the device and capture they describe, named by their digest.</summary>
+    public static void ValidateArchiveKey(string objectKey, Guid device, ArchiveUploadRequest request) =>
+        Guard.Check(objectKey == $"aion2-companion/archives/{device:D}/{request.CaptureId:D}/{request.Sha256}.zip", "归档对象位置与本机或归档不一致");
+
+    /// <summary>A hit chunk lives beside its combat report, named by its hit id.</summary>
+    public static void ValidateCombatHitObjectKey(string objectKey, Guid hitId)
+    {
+        var parts = objectKey?.Split('/') ?? [];
+        Guard.Check(parts.Length == 5 && parts[0] == "aion2-companion" && parts[1] == "reports" && Guid.TryParseExact(parts[2], "D", out var combat)
+            && combat != Guid.Empty && parts[3] == "hits" && parts[4] == hitId.ToString("D"), "命中块对象位置无效");
+    }
+
+    internal static string CaptureObjectKey(Guid captureId, Guid artifactId) => $"aion2-companion/captures/{captureId:D}/{artifactId:D}";
+
+    private static string CapturePath(Guid captureId) => Api + "captures/" + captureId.ToString("D");
+
+    private async Task<CaptureStatus> Capture(Guid captureId, HttpMethod method, string suffix, JsonMutation? body, CancellationToken ct)
+    {
+        Research(captureId);
+        var status = await SendAsync<CaptureStatus>(method, method == HttpMethod.Post && suffix == "" ? Api + "captures" : CapturePath(captureId) + suffix, body, ct).ConfigureAwait(false);
+        Guard.Check(status.CaptureId == captureId && status.Artifacts is { Length: <= 10_000 } && status.State is "OPEN" or "SEALED" or "PARTIAL", "服务器采集状态无效");
+        return status;
+    }
+
+    private void Research(Guid captureId)
+    {
+        Guard.Id(captureId);
+        Guard.Check(!RawUploadAuthorizationStopped, "研究上传授权已停止");
+    }
+
+    private void Statistics() => Guard.Check(!StatisticsSyncAuthorizationStopped, "统计同步授权已停止");
+
+    private async Task<T> SendAsync<T>(HttpMethod method, string path, JsonMutation? body, CancellationToken ct, bool referenceDps = false)
+    {
+        Guard.Check(!SynchronizationStopped, "同步已停止，请重新确认授权");
+        using var request = new HttpRequestMessage(method, new Uri(_base, path));
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token.AccessToken);
+        if (body is not null)
+        {
+            request.Headers.Add("Idempotency-Key", body.IdempotencyKey);
+            request.Content = body.Content();
+            request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
+        }
+        var mutation = body is not null;
+        HttpResponseMessage response;
+        try { response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false); }
+        catch (HttpRequestException) { throw HttpTransport.Network(mutation, true); }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw HttpTransport.Network(mutation, true); }
+        using (response)
+        {
+            if (response.StatusCode == HttpStatusCode.OK)
+                return Guard.Decode<T>(await HttpTransport.ReadBounded(response.Content, HttpTransport.MaxResponseBytes, ct).ConfigureAwait(false), HttpTransport.MaxResponseBytes);
+            throw await Failure(response, mutation, referenceDps, ct).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// Classifies a refusal. A research or statistics denial stops that authorization for every
+    /// runner; an item-level reference DPS error carries its code.
+    /// </summary>
+    private async Task<AgentTransportException> Failure(HttpResponseMessage response, bool mutation, bool referenceDps, CancellationToken ct)
+    {
+        // The error body is small; buffering it lets each classifier read it.
+        try { await response.Content.LoadIntoBufferAsync(16 * 1024, ct).ConfigureAwait(false); }
+        catch (HttpRequestException) { }
+        var research = await HttpTransport.IsResearchAuthorizationDenied(response, ct).ConfigureAwait(false);
+        var statistics = await HttpTransport.IsAuthorizationDenied(response, "STATISTICS_SYNC_NOT_AUTHORIZED", ct).ConfigureAwait(false);
+        if (research) _research.Cancel();
+        if (statistics) _statistics.Cancel();
+        var error = HttpTransport.Status(response, DateTimeOffset.UtcNow, mutation, true, research, statistics,
+            await HttpTransport.IsCaptureDeleted(response, ct).ConfigureAwait(false));
+        if (referenceDps && !error.Retryable && !error.StopSynchronization && !statistics
+            && await HttpTransport.ReadReferenceDpsError(response, ct).ConfigureAwait(false) is { } code)
+            return new AgentTransportException(error.Message, error.StatusCode, referenceDpsErrorCode: code);
+        return error;
+    }
+
+    public void Dispose()
+    {
+        _http.Dispose();
+        _synchronization.Dispose(); _statistics.Dispose(); _research.Dispose();
+    }
+}
