@@ -123,7 +123,12 @@ public sealed class CosObjectTransfer : IDisposable
         Guard.Check(authorization.ExpiresAtUtc > _clock.UtcNow, "上传授权已过期，请重新同步");
         using var request = new HttpRequestMessage(HttpMethod.Put, url) { Content = new StreamContent(stream, 64 * 1024) };
         ApplyHeaders(request, authorization.RequiredHeaders, expectedSize, expectedSha256, digest);
-        using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation.Token).ConfigureAwait(false);
+        HttpResponseMessage sent;
+        // A transfer cut off after sending may have stored the object, so it is reported as a
+        // mutation that may have succeeded, for the caller to reconcile.
+        try { sent = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation.Token).ConfigureAwait(false); }
+        catch (HttpRequestException) { throw HttpTransport.Network(true, false); }
+        using var response = sent;
         if (response.StatusCode != HttpStatusCode.OK)
             throw new AgentTransportException("对象上传未取得成功回执", response.StatusCode, false, false, true);
         // COS request and version identifiers are preferred, with S3-style names as the fallback.

@@ -52,9 +52,16 @@ public static class Program
         await using var uploads = new UploadRunner(queue, agent, objects, _ => Task.FromResult(research));
         var runs = Task.WhenAll(references.RunAsync(ct), uploads.RunAsync(ct));
         string? shown = null;
+        var progress = new Dictionary<Guid, UploadProgress>();
         while (!runs.IsCompleted)
         {
             if (references.Message != shown) Console.WriteLine(shown = references.Message);
+            foreach (var capture in queue.ReadSnapshot())
+            {
+                if (progress.GetValueOrDefault(capture.CaptureId) == capture) continue;
+                progress[capture.CaptureId] = capture;
+                Console.WriteLine($"{capture.CaptureId:D} {capture.State} {capture.RegisteredObjects}/{capture.TotalObjects} {capture.Message}");
+            }
             await Task.WhenAny(runs, Task.Delay(500, CancellationToken.None)).ConfigureAwait(false);
         }
         Console.WriteLine(references.Message);
