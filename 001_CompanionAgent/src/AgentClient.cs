@@ -68,15 +68,81 @@ public sealed class AgentClient : IDisposable
     public async Task<ReferenceDpsSyncReceipt> SyncReferenceDpsAsync(ReferenceDpsDelivery delivery, bool certificateMayUploadWhileDisabled, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(delivery);
-        Statistics();
-        Guard.Check(certificateMayUploadWhileDisabled || !RawUploadAuthorizationStopped, "研究上传已停用，伤害摘要未发送");
+        Product(certificateMayUploadWhileDisabled);
         delivery.Request.Validate();
         var body = new JsonMutation("reference-dps-" + delivery.Request.OperationId.ToString("N"), System.Text.Encoding.UTF8.GetBytes(delivery.RequestJson));
         var receipt = await SendAsync<ReferenceDpsSyncReceipt>(HttpMethod.Post, Api + "reference-dps", body, ct, referenceDps: true).ConfigureAwait(false);
-        try { receipt.Validate(delivery.Request); }
-        catch (InvalidDataException) { throw new AgentTransportException("伤害摘要回执与请求不一致"); }
+        Contract(() => receipt.Validate(delivery.Request));
         return receipt;
     }
+
+    /// <summary>Sends a batch of product observations under its content-bound key; a receipt per item comes back.</summary>
+    public async Task<ProductSyncReceipts> SyncProductEventsAsync(JsonMutation batch, bool certificateMayUploadWhileDisabled, CancellationToken ct = default)
+    {
+        Product(certificateMayUploadWhileDisabled);
+        var items = batch.Read<ProductSyncBatch>().Items;
+        var value = await SendAsync<ProductSyncReceipts>(HttpMethod.Post, Api + "product/events", batch, ct).ConfigureAwait(false);
+        Guard.Check(value.SchemaVersion == "a2.product-sync/1" && value.Receipts is not null && value.Receipts.Length == items.Length
+            && value.Receipts.All(x => x is not null && Enum.IsDefined(x.Outcome) && items.Any(item => item.ItemId == x.ItemId && item.PayloadHash == x.PayloadHash)), "产品同步回执与批次不一致");
+        return value;
+    }
+
+    public async Task<ProductCombatInvalidationReceipt> InvalidateProductCombatAsync(ProductCombatInvalidation invalidation, bool certificateMayUploadWhileDisabled, CancellationToken ct = default)
+    {
+        Product(certificateMayUploadWhileDisabled);
+        var body = JsonMutation.Create("combat-invalidation-" + invalidation.OperationId.ToString("N"), invalidation);
+        var receipt = await SendAsync<ProductCombatInvalidationReceipt>(HttpMethod.Post, Api + "product/combat-invalidations", body, ct).ConfigureAwait(false);
+        Contract(() => receipt.Validate(invalidation));
+        return receipt;
+    }
+
+    public Task<ProductCombatUploadState> SyncProductCombatInlineAsync(ProductCombatPackage package, CancellationToken ct = default) =>
+        CombatState(package.Request, Api + "product/combats/inline", JsonMutation.Create("combat-inline-" + package.Request.OperationId.ToString("N"),
+            new ProductInlineObject<ProductCombatInit>(package.Request, Convert.ToBase64String(package.CopyCompressedBytes()))), ct);
+
+    public async Task<UploadAuthorization> AuthorizeProductCombatAsync(ProductCombatInit request, int attempt, CancellationToken ct = default)
+    {
+        Product(true);
+        var grant = await SendAsync<UploadAuthorization>(HttpMethod.Post, Api + "product/combats/grants",
+            JsonMutation.Create($"combat-grant-{request.OperationId:N}-{attempt}", new ProductObjectGrantRequest<ProductCombatInit>(request, attempt)), ct).ConfigureAwait(false);
+        Guard.Check(grant.ArtifactId == grant.UploadJobId && grant.ObjectKey == $"aion2-companion/reports/{grant.UploadJobId:D}/report", "战报上传授权无效");
+        return grant;
+    }
+
+    public Task<ProductCombatUploadState> ConfirmProductCombatAsync(ProductCombatInit request, Guid combatId, string versionId, CancellationToken ct = default) =>
+        CombatState(request, Api + $"product/combats/{combatId:D}/confirm", JsonMutation.Create($"combat-confirm-{request.OperationId:N}-{Hash(versionId)}",
+            new ProductObjectConfirmation(request.OperationId, request.Sha256, versionId)), ct, combatId);
+
+    /// <summary>Declares a hit set, and later asks whether all its chunks are verified; the answer is the set's state.</summary>
+    public async Task<ProductCombatHitSetState> SyncProductCombatHitSetAsync(ProductCombatHitDeliveryItem set, CancellationToken ct = default)
+    {
+        Product(true);
+        // The set's state changes as its chunks arrive, so each ask is a request of its own; the
+        // body itself is the fixed manifest, which the cloud keeps once.
+        var body = new JsonMutation($"combat-hit-set-{set.Request.OperationId:N}-{Guid.NewGuid():N}", System.Text.Encoding.UTF8.GetBytes(set.FixedRequestJson));
+        var state = await SendAsync<ProductCombatHitSetState>(HttpMethod.Post, Api + $"product/combats/{set.CombatId:D}/hit-sets", body, ct).ConfigureAwait(false);
+        Guard.Check(state.CombatId == set.CombatId && state.ManifestSha256 == set.Request.ManifestSha256 && state.State is "EXPECTED" or "VERIFIED" or "REJECTED"
+            && (state.State != "REJECTED" || state.Reason is not null), "命中明细回执与请求不一致");
+        return state;
+    }
+
+    public Task<ProductCombatHitUploadState> SyncProductCombatHitInlineAsync(Guid combatId, ProductCombatHitPackage package, CancellationToken ct = default) =>
+        HitState(combatId, package.Request, Api + $"product/combats/{combatId:D}/hits/inline", JsonMutation.Create("combat-hit-inline-" + package.Request.OperationId.ToString("N"),
+            new ProductInlineObject<ProductCombatHitInit>(package.Request, Convert.ToBase64String(package.CopyCompressedBytes()))), ct);
+
+    public async Task<UploadAuthorization> AuthorizeProductCombatHitAsync(Guid combatId, ProductCombatHitInit request, int attempt, CancellationToken ct = default)
+    {
+        Product(true);
+        var grant = await SendAsync<UploadAuthorization>(HttpMethod.Post, Api + $"product/combats/{combatId:D}/hits/grants",
+            JsonMutation.Create($"combat-hit-grant-{request.OperationId:N}-{attempt}", new ProductObjectGrantRequest<ProductCombatHitInit>(request, attempt)), ct).ConfigureAwait(false);
+        Guard.Check(grant.UploadJobId == combatId, "命中块上传授权无效");
+        ValidateCombatHitObjectKey(grant.ObjectKey, grant.ArtifactId);
+        return grant;
+    }
+
+    public Task<ProductCombatHitUploadState> ConfirmProductCombatHitAsync(Guid combatId, ProductCombatHitInit request, Guid hitId, string versionId, CancellationToken ct = default) =>
+        HitState(combatId, request, Api + $"product/combats/{combatId:D}/hits/{hitId:D}/confirm", JsonMutation.Create($"combat-hit-confirm-{request.OperationId:N}-{Hash(versionId)}",
+            new ProductObjectConfirmation(request.OperationId, request.Sha256, versionId)), ct, hitId);
 
     public Task<CaptureStatus> CreateCaptureAsync(JsonMutation create, CancellationToken ct = default) =>
         Capture(create.Read<CaptureCreate>().CaptureId, HttpMethod.Post, "", create, ct);
@@ -143,6 +209,41 @@ public sealed class AgentClient : IDisposable
         Guard.Check(status.CaptureId == captureId && status.Artifacts is { Length: <= 10_000 } && status.State is "OPEN" or "SEALED" or "PARTIAL", "服务器采集状态无效");
         return status;
     }
+
+    private async Task<ProductCombatUploadState> CombatState(ProductCombatInit request, string path, JsonMutation body, CancellationToken ct, Guid? combatId = null)
+    {
+        Product(true);
+        var state = await SendAsync<ProductCombatUploadState>(HttpMethod.Post, path, body, ct).ConfigureAwait(false);
+        Guard.Check(state.CombatId != Guid.Empty && (combatId is null || state.CombatId == combatId) && state.Generation == request.Generation && state.EncounterId == request.EncounterId
+            && state.Revision == request.Revision && state.State is "EXPECTED" or "VERIFIED" or "REJECTED"
+            && (state.State != "VERIFIED" || (state.Sha256 == request.Sha256 && !string.IsNullOrWhiteSpace(state.VersionId))), "战报回执与请求不一致");
+        return state;
+    }
+
+    private async Task<ProductCombatHitUploadState> HitState(Guid combatId, ProductCombatHitInit request, string path, JsonMutation body, CancellationToken ct, Guid? hitId = null)
+    {
+        Product(true);
+        var state = await SendAsync<ProductCombatHitUploadState>(HttpMethod.Post, path, body, ct).ConfigureAwait(false);
+        Guard.Check(state.HitId != Guid.Empty && (hitId is null || state.HitId == hitId) && state.CombatId == combatId && state.Generation == request.Generation
+            && state.Offset == request.Offset && state.Count == request.Count && state.State is "EXPECTED" or "VERIFIED" or "REJECTED"
+            && (state.State != "VERIFIED" || (state.Sha256 == request.Sha256 && !string.IsNullOrWhiteSpace(state.VersionId))), "命中块回执与请求不一致");
+        return state;
+    }
+
+    /// <summary>Product statistics go only while statistics sync is authorized.</summary>
+    private void Product(bool mayUploadWhileResearchDisabled)
+    {
+        Statistics();
+        Guard.Check(mayUploadWhileResearchDisabled || !RawUploadAuthorizationStopped, "研究上传已停用，产品统计未发送");
+    }
+
+    private static void Contract(Action validate)
+    {
+        try { validate(); }
+        catch (InvalidDataException) { throw new AgentTransportException("云端回执与请求不一致"); }
+    }
+
+    private static string Hash(string text) => ContractJson.Hash(text)[..16];
 
     private void Research(Guid captureId)
     {

@@ -18,3 +18,12 @@ public sealed record ProductSyncItem(Guid ItemId, string PayloadHash, string Pay
 }
 public sealed record ProductSyncBatch(string SchemaVersion, ProductSyncItem[] Items);
 public sealed record ProductSyncReceipts(string SchemaVersion, SyncReceipt[] Receipts);
+
+/// <summary>A product object sent inline: its fixed request and its compressed bytes in base64.</summary>
+public sealed record ProductInlineObject<TRequest>(TRequest Request, string Compressed);
+
+/// <summary>Asks for a grant to PUT a product object; each attempt number gets its own grant.</summary>
+public sealed record ProductObjectGrantRequest<TRequest>(TRequest Request, int Attempt);
+
+/// <summary>Tells the cloud which stored version holds a product object, for it to verify.</summary>
+public sealed record ProductObjectConfirmation(Guid OperationId, string Sha256, string VersionId);

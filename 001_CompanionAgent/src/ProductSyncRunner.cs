@@ -87,7 +87,7 @@ public sealed partial class ProductSyncRunner : IAsyncDisposable
         foreach (string suffix in new[] { "", ".writer.lock", "-wal", "-shm" })
             DurableUploadQueue.CheckLocalPath(database + suffix);
         return new CompanionStore(database, clock ?? new SystemClock(),
-            scope: new ProductStorageScope(normalized, deviceId));
+            productScope: new ProductStorageScope(normalized, deviceId));
     }
 
     public Task RunAsync(CancellationToken ct = default)
@@ -147,7 +147,7 @@ public sealed partial class ProductSyncRunner : IAsyncDisposable
                     if (kind == 0)
                         invalidation = _store.ReadPendingProductCombatInvalidations(1).SingleOrDefault();
                     else if (kind == 1)
-                        items = _store.LeaseOutbox(Kind, requirePending: true, state.MaxItems, state.MaxBatchBytes);
+                        items = _store.LeaseOutbox(Kind, authorizationActive: true, state.MaxItems, state.MaxBatchBytes);
                     else if (kind == 2)
                     {
                         if (inlineAvailable || _objects is not null)
@@ -280,10 +280,10 @@ public sealed partial class ProductSyncRunner : IAsyncDisposable
                         // was selected. A record that has been stopped locally is left unmarked.
                         if (hitSet is not null && _store.CanSynchronizeProductCombat(hitSet.Request.ReportOperationId))
                             _store.SetProductCombatHitDeliveryState(hitSet.Request.ReportOperationId,
-                                hitSet.Request.ManifestSha256, ProductCombatQueueState.Rejected, identityReason);
+                                hitSet.Request.ManifestSha256, ProductCombatQueueState.QUARANTINED, identityReason);
                         else if (combat is not null && _store.CanSynchronizeProductCombat(combat.Package.Request.OperationId))
                             _store.SetProductCombatState(combat.Package.Request.OperationId, combat.Package.Request.Sha256,
-                                ProductCombatQueueState.Rejected, identityReason);
+                                ProductCombatQueueState.QUARANTINED, identityReason);
                     }
                     catch (ProductCombatSynchronizationStoppedException)
                     {
@@ -356,13 +356,13 @@ public sealed partial class ProductSyncRunner : IAsyncDisposable
             _store.SetProductCombatState(
                 request.OperationId,
                 request.Sha256,
-                ProductCombatQueueState.Verified,
+                ProductCombatQueueState.COMMITTED,
                 null,
                 state.CombatId,
                 state.VersionId);
         // 其余状态都是不可再验证的终态。
         else _store.SetProductCombatState(request.OperationId, request.Sha256,
-            ProductCombatQueueState.Rejected, state.Reason);
+            ProductCombatQueueState.QUARANTINED, state.Reason);
         return true;
     }
 
@@ -371,7 +371,7 @@ public sealed partial class ProductSyncRunner : IAsyncDisposable
         // Only REJECTED is written here, and every other state leaves the hit set untouched.
         if (state.State != "REJECTED") return false;
         _store.SetProductCombatHitDeliveryState(set.Request.ReportOperationId, set.Request.ManifestSha256,
-            ProductCombatQueueState.Rejected, state.Reason);
+            ProductCombatQueueState.QUARANTINED, state.Reason);
         return true;
     }
 
@@ -384,9 +384,9 @@ public sealed partial class ProductSyncRunner : IAsyncDisposable
         ProductCombatHitInit request = item.Package.Request;
         if (state.State == "VERIFIED")
             _store.SetProductCombatHitState(request.OperationId, request.Sha256,
-                ProductCombatQueueState.Verified, hitId: state.HitId, versionId: state.VersionId);
+                ProductCombatQueueState.COMMITTED, hitId: state.HitId, versionId: state.VersionId);
         else _store.SetProductCombatHitState(request.OperationId, request.Sha256,
-            ProductCombatQueueState.Rejected, state.Reason);
+            ProductCombatQueueState.QUARANTINED, state.Reason);
         return true;
     }
 

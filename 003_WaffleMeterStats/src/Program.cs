@@ -44,17 +44,20 @@ public static class Program
         CancellationToken ct, HttpMessageHandler? handler = null)
     {
         var root = Path.GetFullPath(state);
+        using var products = ProductSyncRunner.OpenStore(root, api, token.DeviceId);
         using var journal = ReferenceDpsSyncRunner.OpenJournal(root, api, token.DeviceId);
         using var queue = new DurableUploadQueue(root, api, token.DeviceId);
         using var agent = handler is null ? new AgentClient(api, token) : new AgentClient(api, token, handler);
         using var objects = handler is null ? new CosObjectTransfer([bucket]) : new CosObjectTransfer([bucket], new SystemClock(), handler);
+        await using var product = new ProductSyncRunner(products, agent, _ => Task.FromResult(statistics), objects);
         await using var references = new ReferenceDpsSyncRunner(journal, agent, _ => Task.FromResult(statistics));
         await using var uploads = new UploadRunner(queue, agent, objects, _ => Task.FromResult(research));
-        var runs = Task.WhenAll(references.RunAsync(ct), uploads.RunAsync(ct));
-        string? shown = null;
+        var runs = Task.WhenAll(product.RunAsync(ct), references.RunAsync(ct), uploads.RunAsync(ct));
+        string? shownProduct = null, shown = null;
         var progress = new Dictionary<Guid, UploadProgress>();
         while (!runs.IsCompleted)
         {
+            if (product.Message != shownProduct) Console.WriteLine(shownProduct = product.Message);
             if (references.Message != shown) Console.WriteLine(shown = references.Message);
             foreach (var capture in queue.ReadSnapshot())
             {
@@ -64,6 +67,7 @@ public static class Program
             }
             await Task.WhenAny(runs, Task.Delay(500, CancellationToken.None)).ConfigureAwait(false);
         }
+        Console.WriteLine(product.Message);
         Console.WriteLine(references.Message);
         await runs.ConfigureAwait(false);
     }

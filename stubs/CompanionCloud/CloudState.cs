@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Http;
 
 namespace CompanionCloud;
 
-public sealed class CloudState
+public sealed partial class CloudState
 {
     private readonly object _gate = new();
     private readonly Dictionary<string, (string Hash, IResult Answer)> _answers = [];
@@ -20,6 +20,8 @@ public sealed class CloudState
     public string Generation { get; set; } = "1";
     public bool StatisticsAuthorized { get; set; } = true;
     public bool ResearchAuthorized { get; set; } = true;
+    /// <summary>Whether combat reports and hits may be sent inline; without it they go through the object store.</summary>
+    public bool InlineCombats { get; set; } = true;
 
     public int ObjectCount(string key) { lock (_gate) return _objects.TryGetValue(key, out var versions) ? versions.Count : 0; }
     public byte[]? LatestObject(string key) { lock (_gate) return _objects.TryGetValue(key, out var versions) ? versions[^1].Bytes : null; }
@@ -37,7 +39,7 @@ public sealed class CloudState
         }
     }
 
-    internal AgentBootstrap Bootstrap() => new(DateTimeOffset.UtcNow, "1.0.0", ["a2cap/1", AgentBootstrap.InlineCombatSchemaVersion],
+    internal AgentBootstrap Bootstrap() => new(DateTimeOffset.UtcNow, "1.0.0", InlineCombats ? ["a2cap/1", AgentBootstrap.InlineCombatSchemaVersion] : ["a2cap/1"],
         512 * 1024, 64L << 20, ResearchAuthorized, StatisticsAuthorized, AgentBootstrap.SupportedStatisticsConsentVersion);
 
     internal ProductSyncState ProductState() => new("a2.product-sync/1", Generation, 200, 512 * 1024);

@@ -28,6 +28,18 @@ public static class CloudStub
         app.MapGet(Api + "product/state", (HttpContext http, CloudState cloud) => Device(http, () => Json(cloud.ProductState())));
         app.MapPost(Api + "reference-dps", (HttpContext http, CloudState cloud) => Mutation(http, cloud, body => cloud.ReferenceDps(body)));
 
+        app.MapPost(Api + "product/events", (HttpContext http, CloudState cloud) => Mutation(http, cloud, body => cloud.ProductEvents(body)));
+        app.MapPost(Api + "product/combat-invalidations", (HttpContext http, CloudState cloud) => Mutation(http, cloud, body => cloud.InvalidateCombat(body)));
+        app.MapPost(Api + "product/combats/inline", (HttpContext http, CloudState cloud) => Mutation(http, cloud, body => cloud.CombatInline(body)));
+        app.MapPost(Api + "product/combats/grants", (HttpContext http, CloudState cloud) => Mutation(http, cloud, body => cloud.CombatGrant(body, http.Request.Host.Host)));
+        app.MapPost(Api + "product/combats/{combat:guid}/confirm", (HttpContext http, CloudState cloud, Guid combat) => Mutation(http, cloud, body => cloud.CombatConfirm(combat, body)));
+        app.MapPost(Api + "product/combats/{combat:guid}/hit-sets", (HttpContext http, CloudState cloud, Guid combat) => Mutation(http, cloud, body => cloud.HitSet(combat, body)));
+        app.MapPost(Api + "product/combats/{combat:guid}/hits/inline", (HttpContext http, CloudState cloud, Guid combat) => Mutation(http, cloud, body => cloud.HitInline(combat, body)));
+        app.MapPost(Api + "product/combats/{combat:guid}/hits/grants", (HttpContext http, CloudState cloud, Guid combat) =>
+            Mutation(http, cloud, body => cloud.HitGrant(combat, body, http.Request.Host.Host)));
+        app.MapPost(Api + "product/combats/{combat:guid}/hits/{hit:guid}/confirm", (HttpContext http, CloudState cloud, Guid combat, Guid hit) =>
+            Mutation(http, cloud, body => cloud.HitConfirm(combat, hit, body)));
+
         app.MapPost(Api + "captures", (HttpContext http, CloudState cloud) => Mutation(http, cloud, body => cloud.CreateCapture(body)));
         app.MapGet(Api + "captures/{capture:guid}", (HttpContext http, CloudState cloud, Guid capture) => Device(http, () => cloud.CaptureStatusOf(capture)));
         app.MapPost(Api + "captures/{capture:guid}/transitions", (HttpContext http, CloudState cloud, Guid capture) => Mutation(http, cloud, body => cloud.AppendTransitions(capture, body)));
