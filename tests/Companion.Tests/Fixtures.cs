@@ -44,6 +44,24 @@ internal static class Devices
 
     public static string State() => Directory.CreateTempSubdirectory().FullName;
 
+    /// <summary>
+    /// Runs the program's synchronization, behind the licence check, against the in-process cloud
+    /// until it prints the given text, then stops it as Ctrl+C would.
+    /// </summary>
+    public static async Task SynchronizeUntil(CloudHost cloud, string state, DeviceToken token, bool statistics, bool research, string printed)
+    {
+        var output = new StringWriter(); var console = Console.Out; Console.SetOut(TextWriter.Synchronized(output));
+        using var stop = new CancellationTokenSource();
+        try
+        {
+            var run = WaffleMeter.Stats.Program.SynchronizeAsync(state, Api, "localhost", token, statistics, research, stop.Token, cloud.Handler);
+            await Until(() => output.ToString().Contains(printed));
+            stop.Cancel();
+            await run;
+        }
+        finally { Console.SetOut(console); }
+    }
+
     /// <summary>Waits until the condition holds, for at most 20 seconds.</summary>
     public static async Task Until(Func<bool> condition)
     {

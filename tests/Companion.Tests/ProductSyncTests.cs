@@ -58,18 +58,9 @@ public sealed class ProductSyncTests
         await using var cloud = await CloudHost.StartAsync();
         var token = Devices.Token(); var state = Devices.State();
         using (var store = Open(state, token)) new Capture().Seed(store, hits: 130);
-        var output = new StringWriter(); var console = Console.Out; Console.SetOut(TextWriter.Synchronized(output));
-        using var stop = new CancellationTokenSource();
-        try
-        {
-            var run = WaffleMeter.Stats.Program.SynchronizeAsync(state, Devices.Api, "localhost", token, true, false, stop.Token, cloud.Handler);
-            // Every round with work is followed at once by the next; the runner reports that nothing
-            // is due only once all of it is done.
-            await Devices.Until(() => output.ToString().Contains("当前没有可发送的到期项目"));
-            stop.Cancel();
-            await run;
-        }
-        finally { Console.SetOut(console); }
+        // Every round with work is followed at once by the next; the runner reports that nothing
+        // is due only once all of it is done.
+        await Devices.SynchronizeUntil(cloud, state, token, true, false, "当前没有可发送的到期项目");
 
         using var reopened = Open(state, token);
         Assert.Equal(1, reopened.OutboxStatus()["ACKNOWLEDGED"]);

@@ -23,17 +23,8 @@ public sealed class ReferenceDpsTests
             journal.Save(Window(window, capture, 1_200), Consent(capture));
             Assert.Equal(1, journal.ReleaseCandidates(capture));
         }
-        var output = new StringWriter(); var console = Console.Out; Console.SetOut(TextWriter.Synchronized(output));
-        using var stop = new CancellationTokenSource();
-        try
-        {
-            var run = WaffleMeter.Stats.Program.SynchronizeAsync(state, Devices.Api, "localhost", token, true, false, stop.Token, cloud.Handler);
-            // The runner acknowledges the receipt before it reports that nothing is released.
-            await Devices.Until(() => output.ToString().Contains("当前没有已放行请求"));
-            stop.Cancel();
-            await run;
-        }
-        finally { Console.SetOut(console); }
+        // The runner acknowledges the receipt before it reports that nothing is released.
+        await Devices.SynchronizeUntil(cloud, state, token, true, false, "当前没有已放行请求");
 
         Assert.Equal([window], cloud.State.ReferenceDpsWindows());
         using var reopened = ReferenceDpsSyncRunner.OpenJournal(state, Devices.Api, token.DeviceId);

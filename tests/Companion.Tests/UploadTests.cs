@@ -48,16 +48,7 @@ public sealed class UploadTests
         var token = Devices.Token(); var state = Devices.State();
         var capture = Prepare(token.DeviceId);
         using (var queue = new DurableUploadQueue(state, Devices.Api, token.DeviceId)) Assert.Equal(capture.Create.CaptureId, queue.Enqueue(capture));
-        var output = new StringWriter(); var console = Console.Out; Console.SetOut(TextWriter.Synchronized(output));
-        using var stop = new CancellationTokenSource();
-        try
-        {
-            var run = WaffleMeter.Stats.Program.SynchronizeAsync(state, Devices.Api, "localhost", token, false, true, stop.Token, cloud.Handler);
-            await Devices.Until(() => output.ToString().Contains(" DigestsVerified 3/3 "));
-            stop.Cancel();
-            await run;
-        }
-        finally { Console.SetOut(console); }
+        await Devices.SynchronizeUntil(cloud, state, token, false, true, " DigestsVerified 3/3 ");
 
         using var reopened = new DurableUploadQueue(state, Devices.Api, token.DeviceId);
         var progress = Assert.Single(reopened.ReadSnapshot());
