@@ -17,14 +17,16 @@ public sealed class ProductSyncTests
         public DomainEvent Aether = null!;
         public CombatReport Report = null!;
 
-        public Capture Seed(CompanionStore store, int hits = 3, string generation = "1")
+        /// <summary>The report is staged at once, or as a candidate that the runner promotes.</summary>
+        public Capture Seed(CompanionStore store, int hits = 3, string generation = "1", bool candidate = false)
         {
             store.BeginProductCapture(new ProductCaptureAuthorization(Events.Capture, Consent, generation));
             store.IngestProduct(Events.Identity(Epoch, Character, 1), Consent);
             store.IngestProduct(Aether = Events.Aether(Epoch, 2, 700, 30), Consent);
             var fight = Fight(hits);
             Report = fight.Report;
-            Assert.NotNull(store.StageProductCombat(fight, Events.Capture, Consent));
+            if (candidate) Assert.Equal(1, store.CaptureProductCombatCandidateBatch(ContractJson.Hash(Report.EncounterId.ToString()), Events.Capture, Consent, [fight]).CandidateCount);
+            else Assert.NotNull(store.StageProductCombat(fight, Events.Capture, Consent));
             return this;
         }
 
@@ -78,7 +80,7 @@ public sealed class ProductSyncTests
         var token = Devices.Token();
         using var store = Open(Devices.State(), token);
         using var agent = new AgentClient(Devices.Api, token, cloud.Handler);
-        new Capture().Seed(store);
+        new Capture().Seed(store, candidate: true);
 
         await Run(cloud, store, agent, () => store.ProductCombatHitDeliveryStatus().ContainsKey("COMMITTED"));
         Assert.Equal(1, store.ProductCombatQueueStatus()["COMMITTED"]);
