@@ -265,16 +265,18 @@ public sealed class AgentClient : IDisposable
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
         }
         var mutation = body is not null;
-        HttpResponseMessage response;
-        try { response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false); }
-        catch (HttpRequestException) { throw HttpTransport.Network(mutation, true); }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw HttpTransport.Network(mutation, true); }
-        using (response)
+        try
         {
+            using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
             if (response.StatusCode == HttpStatusCode.OK)
                 return Guard.Decode<T>(await HttpTransport.ReadBounded(response.Content, HttpTransport.MaxResponseBytes, ct).ConfigureAwait(false), HttpTransport.MaxResponseBytes);
             throw await Failure(response, mutation, referenceDps, ct).ConfigureAwait(false);
         }
+        // A connection lost before or while the answer is read leaves the outcome unknown; a read
+        // cut off by the caller's own cancellation is that cancellation.
+        catch (Exception ex) when (ex is HttpRequestException or IOException && !ct.IsCancellationRequested) { throw HttpTransport.Network(mutation, true); }
+        catch (IOException) { throw new OperationCanceledException(ct); }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { throw HttpTransport.Network(mutation, true); }
     }
 
     /// <summary>
