@@ -8,8 +8,8 @@ using System.Text.Json.Serialization;
 namespace Companion.Core;
 
 /// <summary>
-/// The one JSON contract of every part: snake_case names, enums as their declared names, no
-/// comments or trailing commas, and a byte bound on every read.
+/// The one JSON contract of every part: snake_case names, enums as their declared names, and a
+/// byte bound on every read.
 /// </summary>
 public static class ContractJson
 {
@@ -19,10 +19,6 @@ public static class ContractJson
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
         Converters = { new JsonStringEnumConverter(allowIntegerValues: false) },
-        NumberHandling = JsonNumberHandling.Strict,
-        ReadCommentHandling = JsonCommentHandling.Disallow,
-        AllowTrailingCommas = false,
-        MaxDepth = 64
     };
 
     public static string Serialize<T>(T value) => JsonSerializer.Serialize(value, Options);
