@@ -37,10 +37,10 @@ public sealed record UploadAuthorization(
 public sealed record ObjectPutReceipt(long Size, string Sha256, string? RequestId, string? VersionId, DateTimeOffset CompletedAtUtc);
 
 /// <summary>
-/// The cloud's answer to "did the PUT of this upload job arrive?": the stored object's version
-/// once it did, and the receipt once it is registered.
+/// The cloud's answer to "did the PUT of this upload job arrive?": the provider's id of that PUT
+/// and the version it stored, once it did.
 /// </summary>
-public sealed record UploadJobStatus(Guid UploadJobId, Guid ArtifactId, string State, string? ProviderEtag, string? ProviderVersionId, ArtifactReceipt? Receipt);
+public sealed record UploadJobStatus(Guid UploadJobId, Guid ArtifactId, string State, string? ProviderEtag, string? ProviderVersionId);
 
 internal static class SourceAuthenticity
 {

@@ -100,15 +100,7 @@ public sealed partial class CloudState
         if (!held.Jobs.TryGetValue(request.ArtifactId, out var job))
             held.Jobs[request.ArtifactId] = job = new UploadJob(Guid.NewGuid(), request, $"aion2-companion/captures/{capture:D}/{request.ArtifactId:D}");
         else if (job.Request != request) return CloudStub.Error(StatusCodes.Status409Conflict, "ARTIFACT_CONFLICT", "同一对象标识对应不同内容。");
-        var headers = new Dictionary<string, string>
-        {
-            ["Content-Length"] = request.CompressedSize.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            ["Content-Type"] = "application/octet-stream",
-            ["x-amz-content-sha256"] = request.Sha256,
-            ["x-amz-checksum-sha256"] = Convert.ToBase64String(Convert.FromHexString(request.Sha256)),
-        };
-        return CloudStub.Json(new UploadAuthorization(job.Id, request.ArtifactId, job.ObjectKey, $"https://{host}/{job.ObjectKey}", "PUT", headers,
-            DateTimeOffset.UtcNow.AddMinutes(15), "VERSIONED"));
+        return Grant(host, job.Id, request.ArtifactId, job.ObjectKey, request.CompressedSize, request.Sha256);
     }
 
     internal IResult UploadJobStatusOf(Guid capture, Guid jobId)
@@ -119,7 +111,7 @@ public sealed partial class CloudState
             if (!_captures.TryGetValue(capture, out var held) || held.Jobs.Values.SingleOrDefault(x => x.Id == jobId) is not { } job) return Missing();
             var stored = _objects.TryGetValue(job.ObjectKey, out var versions) ? versions[^1] : null;
             return CloudStub.Json(new UploadJobStatus(job.Id, job.Request.ArtifactId, job.Receipt is not null ? "REGISTERED" : stored is not null ? "STORED" : "GRANTED",
-                stored?.RequestId, stored?.VersionId, job.Receipt));
+                stored?.RequestId, stored?.VersionId));
         }
     }
 
