@@ -18,9 +18,9 @@ public sealed class ProductSyncTests
         public CombatReport Report = null!;
 
         /// <summary>The report is staged at once, or as a candidate that the runner promotes.</summary>
-        public Capture Seed(CompanionStore store, int hits = 3, string generation = "1", bool candidate = false)
+        public Capture Seed(CompanionStore store, int hits = 3, bool candidate = false)
         {
-            store.BeginProductCapture(new ProductCaptureAuthorization(Events.Capture, Consent, generation));
+            store.BeginProductCapture(new ProductCaptureAuthorization(Events.Capture, Consent, "1"));
             store.IngestProduct(Events.Identity(Epoch, Character, 1), Consent);
             store.IngestProduct(Aether = Events.Aether(Epoch, 2, 700, 30), Consent);
             var fight = Fight(hits);
