@@ -167,7 +167,9 @@ public sealed class CosObjectTransfer : IDisposable
             switch (name.ToLowerInvariant())
             {
                 case "content-length": Guard.Check(value == size.ToString(CultureInfo.InvariantCulture), "上传授权大小与本地文件不一致"); break;
-                case "content-type": Guard.Check(value == "application/octet-stream", "上传内容类型不受支持"); break;
+                case "content-type":
+                    Guard.Check(value == "application/octet-stream", "上传内容类型不受支持");
+                    request.Content!.Headers.ContentType = new MediaTypeHeaderValue(value); break;
                 case "x-amz-content-sha256":
                     // The signed payload digest may be the literal UNSIGNED-PAYLOAD or the
                     // expected hex SHA-256.

@@ -147,9 +147,12 @@ public sealed partial class CloudState
         return _hits[request.OperationId] = new Hit(id, combat, request, $"aion2-companion/reports/{combatId:D}/hits/{id:D}");
     }
 
-    /// <summary>A grant to PUT one object under the object store on this host, for fifteen minutes.</summary>
-    private static IResult Grant(string host, Guid job, Guid artifact, string key, long size, string sha256) => CloudStub.Json(new UploadAuthorization(job, artifact, key,
-        $"https://{host}/{key}", "PUT", new Dictionary<string, string>
+    /// <summary>
+    /// A grant to PUT one object under the object store on this host, for fifteen minutes; the
+    /// store holds a PUT of that object to the headers the grant signs.
+    /// </summary>
+    private IResult Grant(string host, Guid job, Guid artifact, string key, long size, string sha256) => CloudStub.Json(new UploadAuthorization(job, artifact, key,
+        $"https://{host}/{key}", "PUT", _signed[key] = new Dictionary<string, string>
         {
             ["Content-Length"] = size.ToString(CultureInfo.InvariantCulture), ["Content-Type"] = "application/octet-stream",
             ["x-amz-content-sha256"] = sha256, ["x-amz-checksum-sha256"] = Convert.ToBase64String(Convert.FromHexString(sha256)),

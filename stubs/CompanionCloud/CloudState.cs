@@ -13,6 +13,7 @@ public sealed partial class CloudState
     private readonly object _gate = new();
     private readonly Dictionary<string, (string Hash, IResult Answer)> _answers = [];
     private readonly Dictionary<string, List<StoredObject>> _objects = [];
+    private readonly Dictionary<string, Dictionary<string, string>> _signed = [];
     private readonly Dictionary<(Guid Window, long Revision), ReferenceDpsSyncRequest> _summaries = [];
     private readonly Dictionary<Guid, Capture> _captures = [];
 
@@ -148,10 +149,14 @@ public sealed partial class CloudState
 
     /// <summary>
     /// Keeps the bytes as a new version once the length and every digest header agree with the
-    /// body; a PUT with no digest is refused.
+    /// body; a PUT with no digest, or without a header its grant signed, is refused.
     /// </summary>
     internal IResult PutObject(string key, byte[] body, IHeaderDictionary request, IHeaderDictionary response)
     {
+        Dictionary<string, string>? signed;
+        lock (_gate) _signed.TryGetValue(key, out signed);
+        if (signed?.Any(x => request[x.Key] != x.Value) == true)
+            return CloudStub.Error(StatusCodes.Status403Forbidden, "SIGNATURE_DOES_NOT_MATCH", "请求头与上传授权签名不一致。");
         var sha = SHA256.HashData(body);
         var checks = new (string Header, string Expected)[]
         {
