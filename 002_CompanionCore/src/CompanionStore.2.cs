@@ -32,9 +32,10 @@ public sealed partial class CompanionStore:IDisposable
     // The capture's generation must equal the current generation floor; a capture from an older
     // generation cannot add new candidates.
     ContractJson.Require(active,"PRODUCT_CAPTURE_INACTIVE");ContractJson.Require(capture.Generation==ProductGenerationFloor(tx),"PRODUCT_GENERATION_STALE");}
-   var existing=ReadCombatCandidateBatch(tx,batchKey);
-   // A batch key that was already stored returns its recorded result unchanged, which makes a
-   // repeated call idempotent. Cancellation is still honoured before the commit.
+   var existing=ReadCombatCandidateBatch(tx,batchKey,captureId,consentId);
+   // A batch key that was already stored under the same capture and consent returns its
+   // recorded result unchanged, which makes a repeated call idempotent. Cancellation is still
+   // honoured before the commit.
    if(existing is not null){authorizationStopped.ThrowIfCancellationRequested();tx.Commit();return existing;}
    // The same key must not already name a batch of the other kind, or the two histories would
    // share one key.
@@ -173,14 +174,16 @@ public sealed partial class CompanionStore:IDisposable
  /// <summary>
  /// Replays a stored batch result after checking that it is still internally consistent.
  /// </summary>
- ProductCombatCandidateBatchResult?ReadCombatCandidateBatch(SqliteTransaction tx,string key){Guid? capture=null;Guid? consent=null;int candidates,unconfirmed;
+ ProductCombatCandidateBatchResult?ReadCombatCandidateBatch(SqliteTransaction tx,string key,Guid?expectedCapture,Guid?expectedConsent){Guid? capture=null;Guid? consent=null;int candidates,unconfirmed;
   using(var command=Command(tx,"SELECT capture_id,consent_id,candidate_count,unconfirmed_count FROM product_combat_candidate_batches WHERE batch_key=$key",("$key",key)))
   using(var reader=command.ExecuteReader()){if(!reader.Read())return null;capture=reader.IsDBNull(0)?null:Guid.Parse(reader.GetString(0));consent=reader.IsDBNull(1)?null:Guid.Parse(reader.GetString(1));
    candidates=reader.GetInt32(2);unconfirmed=reader.GetInt32(3);
    // The stored counts must satisfy the same limits as new input: at most 16 in total and none
    // without a capture.
    ContractJson.Require(capture!=Guid.Empty&&consent!=Guid.Empty&&capture.HasValue==consent.HasValue&&candidates>=0&&candidates<=16&&
-    unconfirmed>=0&&unconfirmed<=16&&candidates+unconfirmed<=16&&(capture.HasValue||candidates+unconfirmed==0),"PRODUCT_COMBAT_CANDIDATE_BATCH_STORED_SCOPE");}
+    unconfirmed>=0&&unconfirmed<=16&&candidates+unconfirmed<=16&&(capture.HasValue||candidates+unconfirmed==0),"PRODUCT_COMBAT_CANDIDATE_BATCH_STORED_SCOPE");
+   // A key replays only for the capture and consent that stored it.
+   ContractJson.Require(capture==expectedCapture&&consent==expectedConsent,"PRODUCT_COMBAT_CANDIDATE_BATCH_SCOPE");}
    // This re-reads the authorization so that the call fails if the capture or consent no longer
    // resolves.
    if(capture is{} captureId)ReadCombatCandidateAuthorization(tx,captureId,consent!.Value);

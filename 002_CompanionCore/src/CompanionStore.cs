@@ -259,8 +259,9 @@ FROM product_combat_batches b LEFT JOIN product_captures c ON c.capture_id=b.cap
                 if (rows.Read()) {
                     // The stored batch must still point at a capture whose consent matches the one
                     // recorded with the batch, and that capture's body must be at most 8192 bytes
-                    // before it is parsed. A changed or missing capture row stops the replay
-                    // instead of returning counts under a different consent.
+                    // before it is parsed. A changed or missing capture row, or a caller with
+                    // another capture or consent, stops the replay instead of returning counts
+                    // under a different consent.
                     ContractJson.Require(
                         (Guid.TryParseExact(rows.GetString(0), "D", out var seenCapture) && seenCapture != Guid.Empty) &
                         Guid.TryParseExact(rows.GetString(1), "D", out var seenConsent) && seenConsent != Guid.Empty &&
@@ -272,7 +273,8 @@ FROM product_combat_batches b LEFT JOIN product_captures c ON c.capture_id=b.cap
                         rows.GetString(6), 8192);
                     seenAuthorization.Validate();
                     ContractJson.Require(
-                        seenAuthorization.CaptureId == seenCapture && seenAuthorization.ConsentId == seenConsent,
+                        seenAuthorization.CaptureId == seenCapture && seenAuthorization.ConsentId == seenConsent &&
+                        seenCapture == captureId && seenConsent == consentId,
                         "PRODUCT_COMBAT_BATCH_SCOPE");
                     var accepted = rows.GetInt32(2);
                     var unconfirmed = rows.GetInt32(3);

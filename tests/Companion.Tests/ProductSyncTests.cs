@@ -89,6 +89,21 @@ public sealed class ProductSyncTests
     }
 
     [Fact]
+    public void BatchKeyReplaysOnlyForTheCaptureAndConsentThatUsedIt()
+    {
+        using var store = Open(Devices.State(), Devices.Token());
+        Capture first = new Capture().Seed(store, hits: 1), second = new Capture().Seed(store, hits: 1);
+        string combats = ContractJson.Hash("combats"), candidates = ContractJson.Hash("candidates");
+        Assert.Equal(1, store.StageProductCombatBatch(combats, first.Events.Capture, first.Consent, [first.Fight(1)]).AcceptedCount);
+        Assert.Equal(1, store.CaptureProductCombatCandidateBatch(candidates, first.Events.Capture, first.Consent, [first.Fight(1)]).CandidateCount);
+
+        Assert.True(store.StageProductCombatBatch(combats, first.Events.Capture, first.Consent, []).AlreadyReleased);
+        Assert.True(store.CaptureProductCombatCandidateBatch(candidates, first.Events.Capture, first.Consent, []).AlreadyCaptured);
+        Assert.Throws<InvalidDataException>(() => store.StageProductCombatBatch(combats, second.Events.Capture, second.Consent, []));
+        Assert.Throws<InvalidDataException>(() => store.CaptureProductCombatCandidateBatch(candidates, second.Events.Capture, second.Consent, []));
+    }
+
+    [Fact]
     public async Task OwnershipInvalidationIsAcknowledged()
     {
         await using var cloud = await CloudHost.StartAsync();
