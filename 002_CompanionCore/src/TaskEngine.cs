@@ -242,7 +242,7 @@ public sealed class TaskEngine(IClock clock, Func<ulong?>? observedThroughNs = n
         if (dungeon.Entered && dungeon.PartyObserved) { run.DungeonSessionId = dungeon.DungeonSessionId; run.Signals.Add(TaskSignal.DUNGEON_CONTEXT); }
         if (dungeon.DungeonSessionId != run.DungeonSessionId) return;
         if (dungeon.TerminationObserved && dungeon.TerminationReason is "EXIT" or "SETTLEMENT" or "WIPE" or "ABORTED")
-        { run.Signals.Add(TaskSignal.DUNGEON_TERMINATION); run.MatchedTarget = run.Template.TaskType == TaskType.DUNGEON_SESSION; }
+        { run.Signals.Add(TaskSignal.DUNGEON_TERMINATION); if (run.Template.TaskType == TaskType.DUNGEON_SESSION) run.MatchedTarget = true; }
         AddEvidence(run, ev.EventId);
     }
 

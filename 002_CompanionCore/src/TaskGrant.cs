@@ -63,7 +63,7 @@ public sealed record TaskTemplate(
             if (Execution.StartMode is not "manual_armed") throw new JsonException("Unsupported task type.");
             // A null ResourceId fails the 0/1/2 pattern, so media and custom tasks must name one
             // of those three resources.
-            if (Selector.ResourceId is not (0u or 1u or 2u) || Selector.QuotaGroup is not null || Selector.OnlyCurrentCharacter || Execution.PreRollMs != 0 || Execution.PostRollMs != 0 || Execution.MaxDurationMs <= 0 || Execution.RequiredSignals.Length != 0 || Evidence.Mode is not "detect_on_abort_or_timeout" || Evidence.PreserveRawOnNoMatch is not true || Evidence.PreserveDependencies is not false || Evidence.AutoSealOnTimeout is not true) throw new JsonException("Unsupported task type.");
+            if (Selector.ResourceId is not (0u or 1u or 2u) || Selector.QuotaGroup is not null || Selector.OnlyCurrentCharacter || Execution.PreRollMs != 0 || Execution.PostRollMs != 0 || Execution.MaxDurationMs <= 0 || Execution.RequiredSignals is not { Length: 0 } || Evidence.Mode is not "detect_on_abort_or_timeout" || Evidence.PreserveRawOnNoMatch is not true || Evidence.PreserveDependencies is not false || Evidence.AutoSealOnTimeout is not true) throw new JsonException("Unsupported task type.");
         }
         else if (TaskType is TaskType.ManualDailyRaid or TaskType.ManualMasteryFarm)
         {
