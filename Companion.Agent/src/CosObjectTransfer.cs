@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
 using Companion.Core;
 
 namespace Companion.Agent;
@@ -24,10 +23,9 @@ public sealed class CosObjectTransfer : IDisposable
         Guard.Check(_hosts.Contains(url.IdnHost) && Uri.UnescapeDataString(url.AbsolutePath) == "/" + grant.ObjectKey, "归档上传地址不属于当前可信对象位置");
         var expected = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["Content-Length"] = value.ByteSize,
             ["Content-Type"] = "application/zip", ["Content-MD5"] = value.Md5, ["x-cos-meta-sha256"] = value.Sha256 };
-        var requested = grant.RequiredHeaders;
         // The grant must name exactly four distinct headers, compared without regard to case, and
         // each must equal the value computed locally. A missing, extra or altered header fails.
-        Guard.Check(requested is not null && requested.Count == 4 && grant.RequiredHeaders.Keys.Distinct(StringComparer.OrdinalIgnoreCase).Count() == 4 &&
+        Guard.Check(grant.RequiredHeaders is not null && grant.RequiredHeaders.Count == 4 && grant.RequiredHeaders.Keys.Distinct(StringComparer.OrdinalIgnoreCase).Count() == 4 &&
             grant.RequiredHeaders.All(pair => expected.TryGetValue(pair.Key, out var value) && value == pair.Value), "归档签名请求头与本地内容不匹配");
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(ct, authorizationStopped);
         // The linked token cancels when the caller, the authorization lifetime or five minutes

@@ -1,7 +1,3 @@
-using System.Text.Json;
-using Companion.Core;
-using Microsoft.Data.Sqlite;
-
 namespace Companion.Agent;
 internal sealed record PendingUpload(Guid Id, string Phase, int TransitionIndex, int Attempts, JsonMutation Create, JsonMutation Seal);
 /// <summary>

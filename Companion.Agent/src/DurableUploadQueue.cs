@@ -358,7 +358,7 @@ public sealed class DurableUploadQueue : IDisposable
             Guard.Check(artifact.UploadJobId is null || artifact.UploadJobId == grant.UploadJobId, "重签改变了原有上传任务标识");
             // Only a hash of the object key is kept. A renewed grant must point to the same
             // location and the same upload job.
-            var location = Hash(Encoding.UTF8.GetBytes(grant.ObjectKey), false);
+            var location = Hash(Encoding.UTF8.GetBytes(grant.ObjectKey));
             var existing = Scalar("SELECT object_key_hash FROM artifacts WHERE capture_id=$capture AND id=$id", ("$capture", capture.ToString("D")), ("$id", artifact.Id.ToString("D"))) as string;
             Guard.Check(existing is null || existing == location, "重签改变了原有对象位置");
             Execute("UPDATE artifacts SET stage='PUT',upload_job=$job,expires_at=$expires,object_key_hash=$location WHERE capture_id=$capture AND id=$id", ("$capture", capture.ToString("D")), ("$id", artifact.Id.ToString("D")), ("$job", grant.UploadJobId.ToString("D")), ("$expires", Time(grant.ExpiresAtUtc)), ("$location", location));

@@ -1,15 +1,6 @@
-using System.Buffers;
 using System.Globalization;
-using System.Net.Http.Headers;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.IO.MemoryMappedFiles;
 using Companion.Core;
-using Microsoft.Data.Sqlite;
-using Microsoft.Win32.SafeHandles;
 
 namespace Companion.Agent;
 

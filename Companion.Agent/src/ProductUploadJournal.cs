@@ -1,8 +1,4 @@
-using System.Buffers;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using Companion.Core;
-using Microsoft.Data.Sqlite;
 
 namespace Companion.Agent;
 

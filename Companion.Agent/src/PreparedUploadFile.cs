@@ -1,9 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Companion.Core;
-using Microsoft.Data.Sqlite;
-
 namespace Companion.Agent;
 
 /// <summary>

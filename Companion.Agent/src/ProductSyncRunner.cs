@@ -1,12 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
-using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 using Companion.Core;
 
 namespace Companion.Agent;
@@ -131,7 +124,7 @@ public sealed partial class ProductSyncRunner : IAsyncDisposable
                 if (!bootstrap.StatisticsSyncAuthorized || !await Authorized(ct).ConfigureAwait(false)) return;
                 // 缺少内嵌战报方案时保留原战报和 COS 直传。
                 bool inlineAvailable = bootstrap.SupportedSchemaVersions
-                    .Contains("a2.combat-inline/1", StringComparer.Ordinal);
+                    .Contains(AgentBootstrap.InlineCombatSchemaVersion, StringComparer.Ordinal);
                 ProductSyncState state = await _agent.ProductSyncStateAsync(ct).ConfigureAwait(false);
                 if (!await Authorized(ct).ConfigureAwait(false)) return;
                 // 先让新代次失效本机旧数据。

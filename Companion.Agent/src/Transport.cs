@@ -1,7 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
-using System.Buffers;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using Companion.Core;

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using Companion.Core;
 
 namespace Companion.Agent;
