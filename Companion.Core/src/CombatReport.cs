@@ -1,5 +1,4 @@
 namespace Companion.Core;
-using System.Security.Cryptography;
 
 public sealed record CombatReport(string SchemaVersion, bool Synthetic, Guid EncounterId, int Revision,
     string FormulaVersion, string ParserVersion, string ProfileId, DateTimeOffset StartedAtUtc,

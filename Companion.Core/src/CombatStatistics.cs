@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 
 namespace Companion.Core;
 
@@ -247,14 +246,14 @@ public sealed class CombatStatistics
         }
         foreach (var window in coverage.Values) { Change(window.StartOffsetMs, 1, 0); Change(window.EndOffsetMs, -1, 0); }
         foreach (var gap in gaps) { Change(gap.StartOffsetMs!.Value, 0, 1); Change(gap.EndOffsetMs!.Value, 0, -1); }
-        var result = new List<(long, long)>(); long last = 0; int coverageCount = 0, gapCount = 0;
+        var result = new List<(long Start, long End)>(); long last = 0; int coverageCount = 0, gapCount = 0;
         foreach (var point in points)
         {
             // A point only emits the span since the previous point when, over that span, at least
             // one coverage window was open and no gap was; adjacent spans are merged so the result
             // stays sorted and non-overlapping, which the bucket loop relies on.
             if (point.Key > last && coverageCount > 0 && gapCount == 0)
-                if (result.Count > 0 && result[^1].Item2 == last) result[^1] = (result[^1].Item1, point.Key); else result.Add((last, point.Key));
+                if (result.Count > 0 && result[^1].End == last) result[^1] = (result[^1].Start, point.Key); else result.Add((last, point.Key));
             coverageCount += point.Value.Coverage; gapCount += point.Value.Gap; last = point.Key;
         }
         return [.. result];

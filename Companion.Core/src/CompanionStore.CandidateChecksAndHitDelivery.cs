@@ -1,15 +1,8 @@
 using Microsoft.Data.Sqlite;
-using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Data.Common;
-using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Threading;
 
 namespace Companion.Core;
 
@@ -27,20 +20,20 @@ public sealed partial class CompanionStore : IDisposable
         using SqliteCommand c = Command(tx,
             "SELECT consent_id,generation,active,LENGTH(CAST(body AS BLOB)),body FROM product_captures WHERE capture_id=$capture",
             ("$capture", capture.ToString("D")));
-        using SqliteDataReader p = c.ExecuteReader();
+        using SqliteDataReader r = c.ExecuteReader();
         // The stored body must belong to the given consent and be at most 8192 bytes before it is
         // parsed; a missing row fails here too.
-        ContractJson.Require(p.Read() && p.GetString(0) == consent.ToString("D") && p.GetInt64(3) <= 8192,
+        ContractJson.Require(r.Read() && r.GetString(0) == consent.ToString("D") && r.GetInt64(3) <= 8192,
             "PRODUCT_CAPTURE_SCOPE");
-        ProductCaptureAuthorization q = ContractJson.Deserialize<ProductCaptureAuthorization>(p.GetString(4), 8192);
-        q.Validate();
+        ProductCaptureAuthorization scope = ContractJson.Deserialize<ProductCaptureAuthorization>(r.GetString(4), 8192);
+        scope.Validate();
         // The row is accepted only if its JSON round-trips to the exact stored text, so any edit
         // or non-canonical form fails the check. The active flag must be 0 or 1; anything else is
         // rejected rather than read as false.
-        bool s = q.CaptureId == capture && q.ConsentId == consent && q.Generation == p.GetString(1) &&
-            ContractJson.Serialize(q) == p.GetString(4) && p.GetInt32(2) is 0 or 1;
-        ContractJson.Require(s, "PRODUCT_CAPTURE_SCOPE");
-        return (q, p.GetInt32(2) == 1);
+        bool matches = scope.CaptureId == capture && scope.ConsentId == consent && scope.Generation == r.GetString(1) &&
+            ContractJson.Serialize(scope) == r.GetString(4) && r.GetInt32(2) is 0 or 1;
+        ContractJson.Require(matches, "PRODUCT_CAPTURE_SCOPE");
+        return (scope, r.GetInt32(2) == 1);
     }
 
     /// <summary>
@@ -75,7 +68,7 @@ public sealed partial class CompanionStore : IDisposable
     /// compressed hash, bounded decompression, source hash and content. It throws on the first
     /// failure.
     /// </summary>
-    private CompanionStore.CombatCandidate ReadCombatCandidate(SqliteTransaction tx, string id)
+    private CombatCandidate ReadCombatCandidate(SqliteTransaction tx, string id)
     {
         string combatCapture, consent, generation, encounter, evidenceHash, sourceHash, authorization;
         int revision, hits;
@@ -157,7 +150,7 @@ public sealed partial class CompanionStore : IDisposable
             snapshot.Report.Revision == revision && snapshot.Hits.Length == hits &&
             CombatHitSourceHash(snapshot) == sourceHash && id == CombatCandidateId(scope.CaptureId,
                 snapshot.Report.EncounterId, revision).ToString("D") &&
-            Encoding.UTF8.GetByteCount(ContractJson.Serialize(snapshot.Report)) <= 2097152 &&
+            Encoding.UTF8.GetByteCount(ContractJson.Serialize(snapshot.Report)) <= MaximumCombatSourceBytes &&
             snapshot.Report.Participants.Count(value => value.IsSelf && value.CharacterId is Guid participant &&
                 participant != Guid.Empty) == 1, "PRODUCT_COMBAT_CANDIDATE_CONTENT");
         return new CombatCandidate(scope, accepted, snapshot);
@@ -289,7 +282,7 @@ public sealed partial class CompanionStore : IDisposable
             using (SqliteDataReader r = c.ExecuteReader())
             {
                 ContractJson.Require(r.Read() && r.GetInt64(0) <= MaximumCombatMetadataBytes &&
-                    (r.IsDBNull(6) || r.GetInt64(6) <= 524288), "PRODUCT_HIT_MANIFEST_SIZE");
+                    (r.IsDBNull(6) || r.GetInt64(6) <= ProductCombatHitSetInit.MaximumManifestBytes), "PRODUCT_HIT_MANIFEST_SIZE");
                 parent = ContractJson.Deserialize<ProductCombatInit>(r.GetString(1), MaximumCombatMetadataBytes);
                 parent.Validate();
                 ContractJson.Require(parent.OperationId.ToString() == reportId &&
@@ -306,7 +299,7 @@ public sealed partial class CompanionStore : IDisposable
                 ContractJson.Require(savedRequest == null
                     ? savedHash == null && r.IsDBNull(9)
                     : savedHash != null && !r.IsDBNull(9) &&
-                        ContractJson.Deserialize<ProductCombatHitSetInit>(savedRequest, 524288).ManifestSha256 == r.GetString(9),
+                        ContractJson.Deserialize<ProductCombatHitSetInit>(savedRequest, ProductCombatHitSetInit.MaximumManifestBytes).ManifestSha256 == r.GetString(9),
                     "PRODUCT_HIT_MANIFEST_CHANGED");
                 requestJson = savedRequest;
                 requestHash = savedHash;
@@ -323,7 +316,7 @@ public sealed partial class CompanionStore : IDisposable
                 {
                     // Allows at most 1563 chunks of up to 16 KiB each. A quarantined chunk stops
                     // the whole manifest from being built.
-                    ContractJson.Require(children.Count < 1563 && r.GetInt64(0) <= 16 * 1024 &&
+                    ContractJson.Require(children.Count < 1563 && r.GetInt64(0) <= MaximumCombatMetadataBytes &&
                         r.GetString(6) != ProductCombatQueueState.QUARANTINED.ToString(), "PRODUCT_HIT_MANIFEST_CHILD");
                     ProductCombatHitInit request = ContractJson.Deserialize<ProductCombatHitInit>(r.GetString(1),
                         MaximumCombatMetadataBytes);
@@ -341,7 +334,7 @@ public sealed partial class CompanionStore : IDisposable
                     children.Add(new ProductCombatHitManifestChunk(request.OperationId, request.Offset, request.Count,
                         request.CompressedSize, request.UncompressedSize, request.Sha256));
                 }
-            ProductCombatHitSetInit manifest = new("a2.combat-hit-set/1",
+            ProductCombatHitSetInit manifest = new(ProductCombatHitSetInit.Version,
                 TaskEngine.StableId(parent.OperationId, "hits-manifest"), parent.OperationId, parent.Generation,
                 parent.CaptureId, parent.LocalCharacterId, parent.EncounterId, parent.Revision, version, parent.Sha256,
                 count, ProductCombatHitSetInit.ManifestHash(children), children.ToArray());

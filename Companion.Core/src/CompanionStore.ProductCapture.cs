@@ -1,8 +1,5 @@
 using Microsoft.Data.Sqlite;
-using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 
 namespace Companion.Core;
 

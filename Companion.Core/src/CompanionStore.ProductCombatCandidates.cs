@@ -1,6 +1,5 @@
 using System.Data;
 using System.Text;
-using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 
 namespace Companion.Core;
@@ -43,7 +42,7 @@ public sealed partial class CompanionStore:IDisposable
    List<Guid>staged=[];int unconfirmed=0;
    for(int index=0;index<items.Length;index++){authorizationStopped.ThrowIfCancellationRequested();var snapshot=items[index];
     ProductCombatHitPackage.ValidateSnapshot(snapshot);string reportJson=ContractJson.Serialize(snapshot.Report);
-    ContractJson.Require(!snapshot.Report.Synthetic&&Encoding.UTF8.GetByteCount(reportJson)<=2097152,"PRODUCT_COMBAT_SOURCE_LIMIT");
+    ContractJson.Require(!snapshot.Report.Synthetic&&Encoding.UTF8.GetByteCount(reportJson)<=MaximumCombatSourceBytes,"PRODUCT_COMBAT_SOURCE_LIMIT");
     // A report without exactly one self participant or with an empty character id is counted as
     // unconfirmed and skipped. SingleOrDefault throws if two participants are marked as self.
     Guid?reported=snapshot.Report.Participants.SingleOrDefault(static value=>value.IsSelf)?.CharacterId;if(reported is not{}embedded||embedded==Guid.Empty){unconfirmed++;continue;}
@@ -142,8 +141,8 @@ public sealed partial class CompanionStore:IDisposable
    if(blocked is not null)QuarantineCombatCandidate(tx,candidateId,blocked);else{
     // The staged operation id must equal the candidate id and keep the accepted character, so
     // promotion cannot silently stage a different record.
-    var report2=StageProductCombatInTransaction(tx,report,candidate.Snapshot,candidate.Authorization,authorizationStopped,out _);
-    ContractJson.Require(report2?.OperationId.ToString("D")==candidateId&&report2.LocalCharacterId==candidate.AcceptedCharacter,"PRODUCT_COMBAT_CANDIDATE_PROMOTION_MISMATCH");
+    var promoted=StageProductCombatInTransaction(tx,report,candidate.Snapshot,candidate.Authorization,authorizationStopped,out _);
+    ContractJson.Require(promoted?.OperationId.ToString("D")==candidateId&&promoted.LocalCharacterId==candidate.AcceptedCharacter,"PRODUCT_COMBAT_CANDIDATE_PROMOTION_MISMATCH");
     // The state guard means only a waiting row changes, so a row quarantined in between is left as
     // it is.
     Execute(tx,"UPDATE product_combat_candidates SET state='STAGED',reason=NULL WHERE candidate_id=$id AND state='WAITING'",("$id",candidateId));

@@ -1,10 +1,7 @@
-using System.Data;
-using System.Data.Common;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
 
 namespace Companion.Core;
@@ -45,7 +42,7 @@ public sealed partial class CompanionStore : IDisposable
         // which carries the SELF_IDENTITY_INVALIDATED flag may start a withdrawal.
         ContractJson.Require(captureId != Guid.Empty && consentId != Guid.Empty && report.EncounterId != Guid.Empty && report.Revision > 0 && !report.Synthetic
             && report.Participants is not null && report.Participants.All(value => value is not null && !value.IsSelf)
-            && report.Quality?.Flags?.Contains("SELF_IDENTITY_INVALIDATED", StringComparer.Ordinal) is true,
+            && report.Quality?.Flags?.Contains(ProductCombatInvalidation.IdentityInvalidatedReason, StringComparer.Ordinal) is true,
             "PRODUCT_COMBAT_INVALIDATION_SOURCE");
         // The failure map is keyed by capture and encounter only, not by generation, so failures
         // for different generations share one entry.
@@ -98,8 +95,7 @@ public sealed partial class CompanionStore : IDisposable
                 if (existing is not null)
                 {
                     ContractJson.Require(existing.SourceHash == sourceHash, "PRODUCT_COMBAT_INVALIDATION_REVISION_CONFLICT");
-                    var result = CommitCombatInvalidation(tx, scope, existing.Request, cancellationToken);
-                    return result;
+                    return CommitCombatInvalidation(tx, scope, existing.Request, cancellationToken);
                 }
                 // Finds the highest revision at or below this one that was ever queued or became a
                 // candidate; only such rows need withdrawing.
@@ -108,8 +104,7 @@ public sealed partial class CompanionStore : IDisposable
                 // is null even though the method's return type is non-nullable.
                 if (unsafeRevision is null)
                 {
-                    var result = CommitCombatInvalidation(tx, scope, null, cancellationToken);
-                    return result;
+                    return CommitCombatInvalidation(tx, scope, null, cancellationToken);
                 }
                 var stored = ReadCombatInvalidation(tx, "capture_id=$capture AND encounter_id=$encounter AND generation=$generation", id);
                 // An earlier request that already reaches the highest queued revision covers this
@@ -117,15 +112,14 @@ public sealed partial class CompanionStore : IDisposable
                 // no new row is added.
                 if (stored is not null && stored.Request.ThroughRevision >= Convert.ToInt32(unsafeRevision))
                 {
-                    var result = CommitCombatInvalidation(tx, scope, stored.Request, cancellationToken);
-                    return result;
+                    return CommitCombatInvalidation(tx, scope, stored.Request, cancellationToken);
                 }
                 var source = new ProductCombatInvalidation(CombatInvalidationOperation(captureId, report.EncounterId,
                     captureAuthorization.Generation, report.Revision), captureAuthorization.Generation, captureId, report.EncounterId, report.Revision,
-                    "SELF_IDENTITY_INVALIDATED");
+                    ProductCombatInvalidation.IdentityInvalidatedReason);
                 source.Validate();
                 string json = ContractJson.Serialize(source);
-                ContractJson.Require(Encoding.UTF8.GetByteCount(json) <= 1024,
+                ContractJson.Require(Encoding.UTF8.GetByteCount(json) <= ProductCombatInvalidation.MaximumBytes,
                     "PRODUCT_COMBAT_INVALIDATION_SIZE");
                 // Later lookups read back the highest through_revision for the scope, so a newer
                 // request supersedes older ones without deleting them.
@@ -139,10 +133,9 @@ public sealed partial class CompanionStore : IDisposable
                 // The cap is checked after the insert inside the transaction, so exceeding it
                 // throws and the insert is rolled back. Each row is charged its text length plus
                 // 4352 bytes, and the table is charged 64 more.
-                ContractJson.Require(Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM product_combat_invalidations")) <= 10000
+                ContractJson.Require(Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM product_combat_invalidations")) <= MaximumProductCombatInvalidations
                     && Convert.ToInt64(Scalar(tx, "SELECT COALESCE(SUM(LENGTH(CAST(operation_id || capture_id || encounter_id || generation || source_hash\n    || request_json || request_hash AS BLOB))+4096+256),0)+64 FROM product_combat_invalidations")) <= MaximumProductCombatInvalidationBytes, "PRODUCT_COMBAT_INVALIDATION_CAPACITY");
-                var committed = CommitCombatInvalidation(tx, scope, source, cancellationToken);
-                return committed;
+                return CommitCombatInvalidation(tx, scope, source, cancellationToken);
             }
             catch
             {
@@ -298,11 +291,11 @@ public sealed partial class CompanionStore : IDisposable
     }
     private static CombatInvalidationEntry ReadCombatInvalidation(SqliteDataReader reader)
     {
-        ContractJson.Require(reader.GetInt64(7) <= 1024
+        ContractJson.Require(reader.GetInt64(7) <= ProductCombatInvalidation.MaximumBytes
             && (reader.IsDBNull(10) || reader.GetInt64(10) <= 4096),
             "PRODUCT_COMBAT_INVALIDATION_STORED_SIZE");
         string json = reader.GetString(8);
-        var request = ContractJson.Deserialize<ProductCombatInvalidation>(json, 1024); request.Validate();
+        var request = ContractJson.Deserialize<ProductCombatInvalidation>(json, ProductCombatInvalidation.MaximumBytes); request.Validate();
         // Each stored row is checked against its derived operation id, its key columns, its hash
         // and its canonical serialization, so an edited row is rejected instead of sent.
         ContractJson.Require(request.OperationId == CombatInvalidationOperation(request.CaptureId, request.EncounterId, request.Generation, request.ThroughRevision)
@@ -310,7 +303,7 @@ public sealed partial class CompanionStore : IDisposable
             && request.Generation == reader.GetString(3) && request.ThroughRevision == reader.GetInt32(4) && ContractJson.Hash(json) == reader.GetString(6)
             && ContractJson.Serialize(request) == json && reader.GetString(5) is { Length: 64 } source && source.All(static c => c is >= '0' and <= '9' or >= 'a' and <= 'f'),
             "PRODUCT_COMBAT_INVALIDATION_STORED_SCOPE");
-        string state = reader.GetString(9), source2 = reader.GetString(5);
+        string state = reader.GetString(9), sourceHash = reader.GetString(5);
         string? receipt = reader.IsDBNull(11) ? null : reader.GetString(11), reason = reader.IsDBNull(12) ? null : reader.GetString(12);
         // APPLIED needs a receipt and no reason, QUARANTINED needs a reason and no receipt, and
         // PENDING has neither.
@@ -318,7 +311,7 @@ public sealed partial class CompanionStore : IDisposable
             && (state == "QUARANTINED" ? reason is { Length: > 0 and <= 100 } : reason is null),
             "PRODUCT_COMBAT_INVALIDATION_STORED_STATE");
         if (receipt is not null) ContractJson.Deserialize<ProductCombatInvalidationReceipt>(receipt, 4096).Validate(request);
-        return new CombatInvalidationEntry(request, source2, state, receipt, reason);
+        return new CombatInvalidationEntry(request, sourceHash, state, receipt, reason);
     }
     /// <summary>
     /// The id depends only on the scope and revision, so staging the same withdrawal again yields

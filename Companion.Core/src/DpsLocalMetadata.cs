@@ -1,6 +1,4 @@
-using System;
 using System.Text;
-using System.Linq;
 namespace Companion.Core;
 public sealed record ReferenceDpsLocalParticipant(int ActorId,string Label,int?JobCode,string?JobName,int?ServerId,bool IsSelf,bool IsParty,ulong Damage,double?Dps);
 public sealed record ReferenceDpsLocalMetadata(int Version,Guid ConnectionEpochId,int TargetId,int?TargetMobCode,string?TargetName,bool TargetDeathObserved,bool?IsKnownBoss,bool?IsDummy,string? EndReason,ReferenceDpsLocalParticipant[]?Participants,bool IsLocalReference=true){

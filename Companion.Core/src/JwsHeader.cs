@@ -1,4 +1,3 @@
-using System.Security.Cryptography; using System.Text;
 namespace Companion.Core;
 /// <summary>
 /// Record equality compares Alg, Kid and Typ; none are validated here.

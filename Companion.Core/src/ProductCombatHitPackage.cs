@@ -1,8 +1,5 @@
 using System.Data;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using System.IO.Compression;
-using System.Security.Cryptography;
 
 namespace Companion.Core;
 
@@ -33,7 +30,7 @@ public sealed class ProductCombatHitPackage
                 hit.OffsetMs, participantIds[hit.ParticipantId], hit.SkillId, hit.SkillGroupId, hit.Damage, hit.CountsAsHit, hit.IsCritical, hit.IsSummon)).ToArray();
             var body = new ProductCombatHitBody(SchemaVersion, report.OperationId, report.Generation, report.CaptureId, report.LocalCharacterId,
                 report.EncounterId, report.Revision, report.Sha256, snapshot.Hits.Length, offset, hits);
-            var compressed = ProductCombatPackage.Compress(body); compressedTotal += compressed.Item1.Length; uncompressedTotal += compressed.Item2;
+            var compressed = ProductCombatPackage.Compress(body); compressedTotal += compressed.Bytes.Length; uncompressedTotal += compressed.Size;
             // The running totals are checked after each chunk is compressed, so an oversized set
             // stops as soon as its limit is passed, before any later chunks are built.
             ContractJson.Require(compressedTotal <= MaximumSetBytes && uncompressedTotal <= MaximumSetBytes, "PRODUCT_HIT_SET_SIZE");
@@ -41,9 +38,9 @@ public sealed class ProductCombatHitPackage
             // report gives the same ids.
             var request = new ProductCombatHitInit(TaskEngine.StableId(report.OperationId, "hits:" + offset.ToString(CultureInfo.InvariantCulture)),
                 report.OperationId, report.Generation, report.CaptureId, report.LocalCharacterId, report.EncounterId, report.Revision,
-                report.Sha256, offset, hits.Length, snapshot.Hits.Length, compressed.Item1.LongLength, compressed.Item2, ProductCombatPackage.Hash(compressed.Item1));
+                report.Sha256, offset, hits.Length, snapshot.Hits.Length, compressed.Bytes.LongLength, compressed.Size, ProductCombatPackage.Hash(compressed.Bytes));
             request.Validate(); ValidateBody(body, request);
-            output.Add(new ProductCombatHitPackage(request, compressed.Item1));
+            output.Add(new ProductCombatHitPackage(request, compressed.Bytes));
         }
         return output.AsReadOnly();
     }
@@ -72,7 +69,7 @@ public sealed class ProductCombatHitPackage
             // Offsets may repeat within a chunk but must not go backward.
             ContractJson.Require(hit is not null && hit.OffsetMs >= previous && hit.OffsetMs <= MaximumOffsetMilliseconds && hit.OffsetMs >= 0 &&
                 hit.ParticipantId is { Length: 4 } && hit.ParticipantId[0] == 'p' && hit.ParticipantId.Skip(1).All(c => c is >= '0' and <= '9') &&
-                int.Parse(hit.ParticipantId.AsSpan(1), CultureInfo.InvariantCulture) is >= 1 and <= MaximumHitsPerChunk,
+                int.Parse(hit.ParticipantId.AsSpan(1), CultureInfo.InvariantCulture) is >= 1 and <= CombatStatistics.MaximumParticipants,
                 "PRODUCT_HIT_PRIVATE_IDENTITY");
             ContractJson.Text(hit.SkillId, "PRODUCT_HIT_SKILL", 256);
             if (hit.SkillGroupId is not null) ContractJson.Text(hit.SkillGroupId, "PRODUCT_HIT_SKILL_GROUP", 256);

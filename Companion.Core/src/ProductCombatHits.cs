@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Linq;
 using System.Text;
 
 namespace Companion.Core;
@@ -34,7 +33,7 @@ public sealed record ProductCombatHitSetInit(
     {
         ProductCaptureAuthorization.ValidateGeneration(Generation);
         // The chunk cap is 200000 hits at 128 per chunk, rounded up, which gives 1563.
-        ContractJson.Require(SchemaVersion == Version && OperationId == TaskEngine.StableId(ReportOperationId, "hits-manifest") && Chunks is { Length: > 0 and <= (200000 + 128 - 1) / 128 } && TotalCount is >= 0 and <= 200000, "PRODUCT_HIT_MANIFEST_SCOPE");
+        ContractJson.Require(SchemaVersion == Version && OperationId == TaskEngine.StableId(ReportOperationId, "hits-manifest") && Chunks is { Length: > 0 and <= (200000 + ProductCombatHitPackage.MaximumHitsPerChunk - 1) / ProductCombatHitPackage.MaximumHitsPerChunk } && TotalCount is >= 0 and <= 200000, "PRODUCT_HIT_MANIFEST_SCOPE");
         ContractJson.Require(!string.IsNullOrWhiteSpace(ReportVersionId) && ReportVersionId.Length <= 512 && !string.Equals(ReportVersionId, "null", StringComparison.OrdinalIgnoreCase) && !ReportVersionId.Any(char.IsControl), "PRODUCT_HIT_MANIFEST_VERSION");
         var offset = 0;
         long compressedSize = 0, uncompressedSize = 0;
@@ -48,7 +47,7 @@ public sealed record ProductCombatHitSetInit(
         }
         // Chunk count must equal TotalCount divided by 128, rounded up, with a minimum of one. So
         // 300 hits need exactly 3 chunks, and an empty set still sends one chunk.
-        ContractJson.Require(offset == TotalCount && Chunks.Length == Math.Max(1, (TotalCount + 128 - 1) / 128) && compressedSize <= MaximumSetBytes && uncompressedSize <= MaximumSetBytes && ManifestSha256 == ManifestHash(Chunks) && Encoding.UTF8.GetByteCount(ContractJson.Serialize(this)) <= MaximumManifestBytes, "PRODUCT_HIT_MANIFEST_CONTENT");
+        ContractJson.Require(offset == TotalCount && Chunks.Length == Math.Max(1, (TotalCount + ProductCombatHitPackage.MaximumHitsPerChunk - 1) / ProductCombatHitPackage.MaximumHitsPerChunk) && compressedSize <= MaximumSetBytes && uncompressedSize <= MaximumSetBytes && ManifestSha256 == ManifestHash(Chunks) && Encoding.UTF8.GetByteCount(ContractJson.Serialize(this)) <= MaximumManifestBytes, "PRODUCT_HIT_MANIFEST_CONTENT");
     }
 }
 

@@ -16,12 +16,12 @@ public sealed class ProductCombatPackage
     public ProductCombatInit Request { get; }
     private ProductCombatPackage(ProductCombatInit request,byte[] compressed){Request=request;_compressed=compressed;}
     public byte[] CopyCompressedBytes()=>_compressed.ToArray();
-    public static ProductCombatPackage Create(CombatReport report,Guid captureId,string generation,int? supersedesRevision=null){var(c,_,p)=Anonymize(report);return CreateReport(c,p,captureId,generation,supersedesRevision);}
+    public static ProductCombatPackage Create(CombatReport report,Guid captureId,string generation,int? supersedesRevision=null){var(anonymized,_,character)=Anonymize(report);return CreateReport(anonymized,character,captureId,generation,supersedesRevision);}
     /// <summary>
     /// The snapshot is validated before anonymizing, and the hit chunks are keyed through the same
     /// id map, so they refer to the renamed participants.
     /// </summary>
-    public static ProductCombatBundle CreateWithHits(CombatHitSnapshot snapshot,Guid captureId,string generation,int? supersedesRevision=null){ArgumentNullException.ThrowIfNull(snapshot);ProductCombatHitPackage.ValidateSnapshot(snapshot);var(anon,ids,p)=Anonymize(snapshot.Report);var package=CreateReport(anon,p,captureId,generation,supersedesRevision);return new ProductCombatBundle(package,ProductCombatHitPackage.CreateChunks(snapshot,package.Request,ids));}
+    public static ProductCombatBundle CreateWithHits(CombatHitSnapshot snapshot,Guid captureId,string generation,int? supersedesRevision=null){ArgumentNullException.ThrowIfNull(snapshot);ProductCombatHitPackage.ValidateSnapshot(snapshot);var(anonymized,ids,character)=Anonymize(snapshot.Report);var package=CreateReport(anonymized,character,captureId,generation,supersedesRevision);return new ProductCombatBundle(package,ProductCombatHitPackage.CreateChunks(snapshot,package.Request,ids));}
     static(CombatReport Report,Dictionary<string,string> Ids,Guid Character)Anonymize(CombatReport report)
     {
  ArgumentNullException.ThrowIfNull(report);report.Validate();ContractJson.Require(!report.Synthetic,"PRODUCT_COMBAT_SYNTHETIC");
@@ -57,7 +57,7 @@ public sealed class ProductCombatPackage
     /// entry carries the given character, every other character id is null, the labels and ids
     /// match their positions, and the duration is at most two hours.
     /// </summary>
-    static void ValidateReport(CombatReport report,Guid character){report.Validate();ContractJson.Require(!report.Synthetic&&report.DurationMs<=7_200_000&&report.Participants.Count(x=>x.IsSelf&&x.CharacterId==character)==1,"PRODUCT_COMBAT_SELF_REQUIRED");for(var index=0;index<report.Participants.Length;index++){var participant=report.Participants[index];ContractJson.Require(participant.ParticipantId==ParticipantId(index)&&participant.DisplayLabel==(participant.IsSelf?"本人":ParticipantLabel(index))&&(participant.IsSelf?participant.CharacterId==character:participant.CharacterId==null)&&participant.JobCode==SafeJobCode(participant.JobCode),"PRODUCT_COMBAT_PRIVATE_IDENTITY");}}
+    static void ValidateReport(CombatReport report,Guid character){report.Validate();ContractJson.Require(!report.Synthetic&&report.DurationMs<=CombatStatistics.MaximumDurationMs&&report.Participants.Count(x=>x.IsSelf&&x.CharacterId==character)==1,"PRODUCT_COMBAT_SELF_REQUIRED");for(var index=0;index<report.Participants.Length;index++){var participant=report.Participants[index];ContractJson.Require(participant.ParticipantId==ParticipantId(index)&&participant.DisplayLabel==(participant.IsSelf?"本人":ParticipantLabel(index))&&(participant.IsSelf?participant.CharacterId==character:participant.CharacterId==null)&&participant.JobCode==SafeJobCode(participant.JobCode),"PRODUCT_COMBAT_PRIVATE_IDENTITY");}}
     static string ParticipantId(int index)=>"p"+(index+1).ToString("D3",CultureInfo.InvariantCulture);static string ParticipantLabel(int index)=>"参与者"+(index+1).ToString(CultureInfo.InvariantCulture);
     /// <summary>
     /// A job code passes only if it has 1 to 64 ASCII letters, digits, '-' or '_'. Anything else

@@ -1,9 +1,4 @@
-using System.Buffers;
 using System.Globalization;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace Companion.Core;
 
@@ -25,8 +20,8 @@ public sealed record ProductCombatHitInit(Guid OperationId, Guid ReportOperation
         // the page except on the last one. For example, TotalCount 300 at Offset 256 needs Count
         // 44. An empty report is sent as the single page 0 with Count 0.
         ContractJson.Require(TotalCount is >= 0 and <= 200000
-            && Offset >= 0 && Offset % 128 == 0
-            && (TotalCount == 0 ? Offset == 0 && Count == 0 : Offset < TotalCount && Count == Math.Min(128, TotalCount - Offset)),
+            && Offset >= 0 && Offset % ProductCombatHitPackage.MaximumHitsPerChunk == 0
+            && (TotalCount == 0 ? Offset == 0 && Count == 0 : Offset < TotalCount && Count == Math.Min(ProductCombatHitPackage.MaximumHitsPerChunk, TotalCount - Offset)),
             "PRODUCT_HIT_RANGE");
         ContractJson.Require(CompressedSize is > 0 and <= 2162688L
             && UncompressedSize is > 0 and <= 2097152L, "PRODUCT_HIT_SIZE");

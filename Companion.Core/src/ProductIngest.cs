@@ -27,13 +27,12 @@ public sealed record ProductCombatInit(
             || SupersedesRevision is > 0
             && SupersedesRevision < Revision),
             "PRODUCT_COMBAT_SCOPE");
-        // Compressed limit is 2162688 (2 MiB plus 64 KiB), above the 2097152 (2 MiB) uncompressed
-        // limit.
+        // Compressed limit is 2 MiB plus 64 KiB, above the 2 MiB uncompressed limit.
         ContractJson.Require(
             CompressedSize > 0
-            && CompressedSize <= 2162688L
+            && CompressedSize <= ProductCombatPackage.MaximumCompressedBytes
             && UncompressedSize > 0
-            && UncompressedSize <= 2097152L,
+            && UncompressedSize <= ProductCombatPackage.MaximumUncompressedBytes,
             "PRODUCT_COMBAT_SIZE");
         // Only lowercase hex passes, so an uppercase digest fails.
         ContractJson.Require(

@@ -1,6 +1,3 @@
-using System;
-using System.Linq;
-
 namespace Companion.Core
 {
     public sealed record ProductObservationPayload(

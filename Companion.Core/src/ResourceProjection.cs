@@ -25,7 +25,7 @@ public static class ResourceProjection
         var phase=rule.PhaseUtc.ToUnixTimeMilliseconds(); var obs=FloorDiv(state.ObservedAtUtc.ToUnixTimeMilliseconds()-phase,rule.PeriodMs); var cur=FloorDiv(now.ToUnixTimeMilliseconds()-phase,rule.PeriodMs);
         // This counts period boundaries crossed, not elapsed milliseconds. BigInteger keeps the
         // multiplication from overflowing before the result is clamped to the cap.
-        long elapsed=Math.Max(0,cur-obs); var estimate=BigInteger.Min(rule.NaturalCap,(BigInteger)baseValue+(BigInteger)elapsed*rule.Increment); DateTimeOffset? full=null;
+        long elapsed=Math.Max(0,cur-obs); var estimate=BigInteger.Min(rule.NaturalCap,baseValue+(BigInteger)elapsed*rule.Increment); DateTimeOffset? full=null;
         // The period count is a ceiling division. With cap 100, base 95 and increment 2, it takes
         // 3 periods. The full time is the boundary of the last of those periods. If that instant
         // falls outside the DateTimeOffset range, it stays null.

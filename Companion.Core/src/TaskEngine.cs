@@ -33,25 +33,25 @@ public sealed class TaskEngine(IClock clock, Func<ulong?>? observedThroughNs = n
     public IReadOnlyList<TaskTransition> Start(TaskRun run, bool collectionAuthorized, bool targetSessionPresent, bool environmentSupported)
     {
         if (run.State != TaskState.ASSIGNED) return [];
-        var out_ = new List<TaskTransition>();
+        var transitions = new List<TaskTransition>();
         // Without authorization or a session the run stays ASSIGNED with no transition.
-        if (!collectionAuthorized || !targetSessionPresent) return out_;
-        Move(run, TaskState.PREFLIGHT, "AUTHORIZED_TARGET_SESSION", null, out_);
+        if (!collectionAuthorized || !targetSessionPresent) return transitions;
+        Move(run, TaskState.PREFLIGHT, "AUTHORIZED_TARGET_SESSION", null, transitions);
         if (!environmentSupported)
         {
-            Move(run, TaskState.SEALED, "NO_OBSERVABLE_GAME_STREAM", TaskResult.UNSUPPORTED_ENVIRONMENT, out_);
+            Move(run, TaskState.SEALED, "NO_OBSERVABLE_GAME_STREAM", TaskResult.UNSUPPORTED_ENVIRONMENT, transitions);
         }
         else if (clock.UtcNow >= run.GrantExpiresAtUtc)
         {
-            Move(run, TaskState.SEALED, "TASK_GRANT_EXPIRED", TaskResult.INTERRUPTED, out_);
+            Move(run, TaskState.SEALED, "TASK_GRANT_EXPIRED", TaskResult.INTERRUPTED, transitions);
         }
         else
         {
             // The duration clock restarts at arming, so preflight time is not counted.
             run.StartedNs = clock.MonotonicNs;
-            Move(run, TaskState.ARMED, "PREFLIGHT_PASSED", null, out_);
+            Move(run, TaskState.ARMED, "PREFLIGHT_PASSED", null, transitions);
         }
-        return out_;
+        return transitions;
     }
 
     public IReadOnlyList<TaskTransition> Observe(TaskRun run, DomainEvent observation, Guid? resolvedFromEventId = null)
@@ -143,17 +143,17 @@ public sealed class TaskEngine(IClock clock, Func<ulong?>? observedThroughNs = n
         run.Template.Validate();
         // After a restart or expiry, Tick produces the interrupt seal.
         if (run.BootId != clock.BootId || clock.UtcNow >= run.GrantExpiresAtUtc) return Tick(run);
-        var out_ = new List<TaskTransition>();
+        var transitions = new List<TaskTransition>();
         AddEvidence(run, observation.EventId);
         var closure = observation.StreamClosed();
         if ((closure.TransportClosedAtUtc ?? observation.ObservedAtUtc) >= run.GrantExpiresAtUtc)
-        { Move(run, TaskState.SEALED, "TASK_GRANT_EXPIRED", TaskResult.INTERRUPTED, out_); return out_; }
+        { Move(run, TaskState.SEALED, "TASK_GRANT_EXPIRED", TaskResult.INTERRUPTED, transitions); return transitions; }
         var closedNs = ContractJson.U64(closure.TransportClosedMonotonicNs ?? observation.MonotonicNs);
         // Any close or event time outside [StartedNs, now], or a post-roll start before StartedNs,
         // means timing cannot be trusted, so the run seals as inconclusive rather than guessing.
         if (clock.MonotonicNs < run.StartedNs || closedNs < run.StartedNs || closedNs > clock.MonotonicNs ||
             ContractJson.U64(observation.MonotonicNs) > clock.MonotonicNs || run.PostRollStartedNs is { } uncertainPostRollNs && uncertainPostRollNs < run.StartedNs)
-        { run.EvidenceIncomplete = true; Move(run, TaskState.SEALED, "STREAM_CLOSE_TIME_UNCERTAIN", TaskResult.INCONCLUSIVE, out_); return out_; }
+        { run.EvidenceIncomplete = true; Move(run, TaskState.SEALED, "STREAM_CLOSE_TIME_UNCERTAIN", TaskResult.INCONCLUSIVE, transitions); return transitions; }
         if (closure.IncompleteTail) run.EvidenceIncomplete = true;
         var postRollNs = (ulong)run.Template.Execution.PostRollMs * 1_000_000UL;
         var maxNs = (ulong)run.Template.Execution.MaxDurationMs * 1_000_000UL;
@@ -164,8 +164,8 @@ public sealed class TaskEngine(IClock clock, Func<ulong?>? observedThroughNs = n
             closedNs >= postRollStartedNs && closedNs - postRollStartedNs >= postRollNs &&
             postRollStartedNs - run.StartedNs <= maxNs - postRollNs) return Tick(run);
         run.EvidenceIncomplete = true;
-        Move(run, TaskState.SEALED, run.State == TaskState.POST_ROLL ? "STREAM_CLOSED_BEFORE_POST_ROLL" : "CURRENT_STREAM_CLOSED", run.State == TaskState.POST_ROLL ? TaskResult.INCONCLUSIVE : TaskResult.INTERRUPTED, out_);
-        return out_;
+        Move(run, TaskState.SEALED, run.State == TaskState.POST_ROLL ? "STREAM_CLOSED_BEFORE_POST_ROLL" : "CURRENT_STREAM_CLOSED", run.State == TaskState.POST_ROLL ? TaskResult.INCONCLUSIVE : TaskResult.INTERRUPTED, transitions);
+        return transitions;
     }
 
     static void ObserveResource(TaskRun run, DomainEvent ev)
@@ -248,10 +248,10 @@ public sealed class TaskEngine(IClock clock, Func<ulong?>? observedThroughNs = n
 
     public IReadOnlyList<TaskTransition> Tick(TaskRun run)
     {
-        var out_ = new List<TaskTransition>();
-        if (run.State == TaskState.SEALED) return out_;
-        if (run.BootId != clock.BootId) Move(run, TaskState.SEALED, "PROCESS_RESTART_INTERRUPTED_CAPTURE", TaskResult.INTERRUPTED, out_);
-        else if (clock.UtcNow >= run.GrantExpiresAtUtc) Move(run, TaskState.SEALED, "TASK_GRANT_EXPIRED", TaskResult.INTERRUPTED, out_);
+        var transitions = new List<TaskTransition>();
+        if (run.State == TaskState.SEALED) return transitions;
+        if (run.BootId != clock.BootId) Move(run, TaskState.SEALED, "PROCESS_RESTART_INTERRUPTED_CAPTURE", TaskResult.INTERRUPTED, transitions);
+        else if (clock.UtcNow >= run.GrantExpiresAtUtc) Move(run, TaskState.SEALED, "TASK_GRANT_EXPIRED", TaskResult.INTERRUPTED, transitions);
         else if (run.State != TaskState.ASSIGNED)
         {
             var now = clock.MonotonicNs;
@@ -271,23 +271,23 @@ public sealed class TaskEngine(IClock clock, Func<ulong?>? observedThroughNs = n
                 // decides.
                 if (observedThroughNs == null || archiveObservedNs is { } archived && archived <= now && archived >= started && archived - started >= postRollNs)
                 {
-                    Move(run, TaskState.SEALED, run.EvidenceIncomplete || run.PendingOwnershipEventIds.Count > 0 ? "EVIDENCE_INCOMPLETE" : "POST_ROLL_COMPLETED", run.EvidenceIncomplete || run.PendingOwnershipEventIds.Count > 0 ? TaskResult.INCONCLUSIVE : TaskResult.AUTO_OBSERVED, out_);
+                    Move(run, TaskState.SEALED, run.EvidenceIncomplete || run.PendingOwnershipEventIds.Count > 0 ? "EVIDENCE_INCOMPLETE" : "POST_ROLL_COMPLETED", run.EvidenceIncomplete || run.PendingOwnershipEventIds.Count > 0 ? TaskResult.INCONCLUSIVE : TaskResult.AUTO_OBSERVED, transitions);
                     postRollSealed = true;
                 }
             }
             // A timeout is NO_MATCH only if no signal at all, no incompleteness and no pending
             // ownership were seen. Any partial evidence makes it INCONCLUSIVE.
-            if (!postRollSealed && now - run.StartedNs >= maxNs) Move(run, TaskState.SEALED, run.State == TaskState.POST_ROLL ? "POST_ROLL_TIMEOUT" : "TASK_TIMEOUT", run.Signals.Count == 0 && !run.EvidenceIncomplete && run.PendingOwnershipEventIds.Count == 0 ? TaskResult.NO_MATCH : TaskResult.INCONCLUSIVE, out_);
+            if (!postRollSealed && now - run.StartedNs >= maxNs) Move(run, TaskState.SEALED, run.State == TaskState.POST_ROLL ? "POST_ROLL_TIMEOUT" : "TASK_TIMEOUT", run.Signals.Count == 0 && !run.EvidenceIncomplete && run.PendingOwnershipEventIds.Count == 0 ? TaskResult.NO_MATCH : TaskResult.INCONCLUSIVE, transitions);
         }
-        return out_;
+        return transitions;
     }
 
     public IReadOnlyList<TaskTransition> Interrupt(TaskRun run, string reason, bool unsupportedEnvironment = false)
     {
-        var out_ = new List<TaskTransition>();
+        var transitions = new List<TaskTransition>();
         if (run.State != TaskState.SEALED)
-            Move(run, TaskState.SEALED, reason, unsupportedEnvironment ? TaskResult.UNSUPPORTED_ENVIRONMENT : TaskResult.INTERRUPTED, out_);
-        return out_;
+            Move(run, TaskState.SEALED, reason, unsupportedEnvironment ? TaskResult.UNSUPPORTED_ENVIRONMENT : TaskResult.INTERRUPTED, transitions);
+        return transitions;
     }
 
     void Move(TaskRun run, TaskState next, string reason, TaskResult? result, List<TaskTransition> transitions)
