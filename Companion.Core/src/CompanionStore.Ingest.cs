@@ -163,7 +163,7 @@ public sealed partial class CompanionStore : IDisposable {
         // instead of being dropped.
         ContractJson.Require(Convert.ToInt64(Scalar(
                                  tx, "SELECT COUNT(*) FROM pending_ownership")) <
-                                 10000,
+                                 MaximumPending,
                              "PENDING_OWNERSHIP_LIMIT");
         Execute(
             tx,

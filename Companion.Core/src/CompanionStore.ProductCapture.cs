@@ -55,7 +55,7 @@ public sealed partial class CompanionStore
             // The capacity count includes inactive captures, so stopped captures still use up the
             // limit of 10,000.
             ContractJson.Require(Convert.ToInt64(Scalar(transaction,
-                "SELECT COUNT(*) FROM product_captures")) < 10_000,
+                "SELECT COUNT(*) FROM product_captures")) < MaximumProductCaptures,
                 "PRODUCT_CAPTURE_CAPACITY");
             Execute(transaction,
                 "INSERT INTO product_captures(capture_id,consent_id,generation,active,body) VALUES($capture,$consent,$generation,1,$body)",
@@ -293,10 +293,10 @@ public sealed partial class CompanionStore
     /// </summary>
     private void CheckProductRetention(SqliteTransaction tx)
     {
-        ContractJson.Require(Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM observations")) <= 100_000 &&
-            Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM outbox")) <= 100_000 &&
-            Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM product_combats")) <= 10_000 &&
-            Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM product_combat_candidates")) <= 10_000 &&
+        ContractJson.Require(Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM observations")) <= MaximumProductObservations &&
+            Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM outbox")) <= MaximumOutbox &&
+            Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM product_combats")) <= MaximumProductCombats &&
+            Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM product_combat_candidates")) <= MaximumProductCombatCandidates &&
             Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM product_combat_candidate_batches")) <= 10_000 &&
             Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM product_combat_candidate_members")) <= 160_000 &&
             Convert.ToInt64(Scalar(tx, "SELECT COUNT(*) FROM product_combat_candidate_stops")) <= 10_000,

@@ -11,7 +11,7 @@ public sealed partial class CompanionStore : IDisposable
     /// whole rather than showing a truncated snapshot.
     /// </summary>
     public ProductResourceSnapshot ReadProductResourceSnapshot()
-    { RequireProductStore(); lock (_gate) { var characterCountValue = Convert.ToInt64(Scalar(null, "SELECT COUNT(*) FROM characters")!); var resourceCountValue = Convert.ToInt64(Scalar(null, "SELECT COUNT(*) FROM resource_state")!); if (characterCountValue > 10_000 || resourceCountValue > 10_000) throw new InvalidDataException("本机产品快照超过一万角色或一万资源上限，本次不显示截断后的记录。"); var characterBytes = Convert.ToInt64(Scalar(null, "SELECT COALESCE(SUM(LENGTH(CAST(identity_json AS BLOB))),0) FROM characters")!); var resourceBytes = Convert.ToInt64(Scalar(null, "SELECT COALESCE(SUM(LENGTH(CAST(body AS BLOB))),0) FROM resource_state")!); if (checked(characterBytes + resourceBytes) > MaximumProductSnapshotBytes) throw new InvalidDataException("本机产品快照正文超过十六兆字节上限，本次未读取不完整记录。"); return new(ProductScope!, [.. ReadCharacters()], [.. ReadResources()]); } }
+    { RequireProductStore(); lock (_gate) { var characterCount = Convert.ToInt64(Scalar(null, "SELECT COUNT(*) FROM characters")!); var resourceCount = Convert.ToInt64(Scalar(null, "SELECT COUNT(*) FROM resource_state")!); if (characterCount > MaximumProductSnapshotCharacters || resourceCount > MaximumProductSnapshotResources) throw new InvalidDataException("本机产品快照超过一万角色或一万资源上限，本次不显示截断后的记录。"); var characterBytes = Convert.ToInt64(Scalar(null, "SELECT COALESCE(SUM(LENGTH(CAST(identity_json AS BLOB))),0) FROM characters")!); var resourceBytes = Convert.ToInt64(Scalar(null, "SELECT COALESCE(SUM(LENGTH(CAST(body AS BLOB))),0) FROM resource_state")!); if (checked(characterBytes + resourceBytes) > MaximumProductSnapshotBytes) throw new InvalidDataException("本机产品快照正文超过十六兆字节上限，本次未读取不完整记录。"); return new(ProductScope!, [.. ReadCharacters()], [.. ReadResources()]); } }
 
     private void RequireResearchStore()
         => ContractJson.Require(ProductScope is null, "PRODUCT_ENTRY_REQUIRED");
@@ -104,7 +104,7 @@ public sealed partial class CompanionStore : IDisposable
     {
         // Both limits count only PENDING and INFLIGHT rows, so acknowledged or rejected items do
         // not use up capacity.
-        ContractJson.Require(Convert.ToInt64(Scalar(tx,"SELECT COUNT(*) FROM outbox WHERE state IN ('PENDING','INFLIGHT')")!)<100_000,"OUTBOX_CAPACITY");
+        ContractJson.Require(Convert.ToInt64(Scalar(tx,"SELECT COUNT(*) FROM outbox WHERE state IN ('PENDING','INFLIGHT')")!)<MaximumOutbox,"OUTBOX_CAPACITY");
         // Sizes are measured in UTF-8 bytes to match how the lease batch counts payload size.
         ContractJson.Require(Convert.ToInt64(Scalar(tx,"SELECT COALESCE(SUM(LENGTH(CAST(payload AS BLOB))),0) FROM outbox WHERE state IN ('PENDING','INFLIGHT')")!)
             +System.Text.Encoding.UTF8.GetByteCount(payload)<=MaximumProductRetainedBytes,"OUTBOX_BYTE_CAPACITY");
