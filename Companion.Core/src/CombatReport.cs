@@ -26,7 +26,7 @@ public sealed record CombatReport(string SchemaVersion, bool Synthetic, Guid Enc
             !Quality.Flags.Contains("ENCOUNTER_DURATION_UNKNOWN", StringComparer.Ordinal)), "COMBAT_COMPLETE_WITH_GAPS");
         ContractJson.Require(Result != "KILL" || Quality.Coverage == "COMPLETE", "COMBAT_KILL_WITHOUT_COMPLETE_COVERAGE");
         foreach (var flag in Quality.Flags!) ContractJson.Text(flag, "COMBAT_QUALITY_FLAG", 2048);
-        ContractJson.Require(Participants is not null && Participants.Length <= 128 && Timeline is not null && Timeline.Length <= 200000,
+        ContractJson.Require(Participants is not null && Participants.Length <= CombatStatistics.MaximumParticipants && Timeline is not null && Timeline.Length <= CombatStatistics.MaximumTimelineBuckets,
             "COMBAT_LIMIT");
         ContractJson.Require(Participants.Select(x => x.ParticipantId).Distinct().Count() == Participants.Length &&
             Participants.Count(x => x.IsSelf) <= 1, "COMBAT_DUPLICATE_PARTICIPANT");

@@ -455,7 +455,7 @@ public sealed partial class CompanionStore
             cancellation.ThrowIfCancellationRequested();
             // The limit is checked before writing, so the target never receives a partial chunk
             // that would cross it.
-            ContractJson.Require(_length + buffer.Length <= 128L * 1024 * 1024,
+            ContractJson.Require(_length + buffer.Length <= MaximumProductCombatCandidatePlainBytes,
                 "PRODUCT_COMBAT_CANDIDATE_SIZE");
             target.Write(buffer);
             _length += buffer.Length;

@@ -126,7 +126,7 @@ SELECT 1,1,$checksum,CAST(MAX(CAST(generation AS INTEGER)) AS TEXT) FROM product
         var raw = ContractJson.Serialize(report);
         // The 2_097_152-byte cap (2 MiB) is measured on the serialized source report, before any
         // character rewrite or compression.
-        ContractJson.Require(Encoding.UTF8.GetByteCount(raw) <= 2_097_152, "PRODUCT_COMBAT_SOURCE_LIMIT");
+        ContractJson.Require(Encoding.UTF8.GetByteCount(raw) <= MaximumCombatSourceBytes, "PRODUCT_COMBAT_SOURCE_LIMIT");
         var sourceHash = ContractJson.Hash(raw);
         var hitSourceHash = snapshot is null ? null : CombatHitSourceHash(snapshot);
         using (var existingSource = Command(tx, """
